@@ -1,0 +1,68 @@
+using System.IO;
+using System.Net;
+using PlusDotNetDependencies.VBHelper.TaxService.Enums;
+
+namespace PlusDotNetDependencies.VBHelper.TaxService
+{
+    public class TaxOrgService
+    {
+        private const string baseUrl = "taxapi.vendor.example/api/TaxOrg/";
+
+        public string Enqueue(string json)
+        {
+            return CallWebService(TaxServiceActionName.Enqueue, json);
+        }
+
+        public string Inquiry(string json)
+        {
+            return CallWebService(TaxServiceActionName.Inquiry, json);
+        }
+
+        public string BulkEnqueue(string json)
+        {
+            return CallWebService(TaxServiceActionName.BulkEnqueue, json);
+        }
+
+        public string BulkInquiry(string json)
+        {
+            return CallWebService(TaxServiceActionName.BulkInquiry, json);
+        }
+
+        private string CallWebService(TaxServiceActionName actionName, string json)
+        {
+
+            HttpWebResponse response;
+            //send request with https protocol
+            try
+            {
+                response = SendRequest(actionName, json, UrlProtocol.https);
+            }
+            //if we cant send request with https protocol, send with http protocol
+            catch (WebException ex)
+            {
+                response = SendRequest(actionName, json, UrlProtocol.http);
+            }
+
+            string result = string.Empty;
+            using (StreamReader rdr = new StreamReader(response.GetResponseStream()))
+            {
+                result = rdr.ReadToEnd();
+            }
+
+            return result;
+        }
+
+        private HttpWebResponse SendRequest(TaxServiceActionName actionName, string json, UrlProtocol protocol)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(protocol.ToString() + "://" + baseUrl + actionName.ToString());
+            request.ContentType = "application/json";
+            request.Method = "POST";
+            using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
+            {
+                sw.Write(json);
+            }
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            return response;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PlusDotNetDependencies.DBScale
+{
+    public enum ScaleConnectionMethod
+    {
+        None = 0,
+        Wifi = 1,
+        Serial = 2
+    }
+}

@@ -1,0 +1,4 @@
+namespace PlusDotNetDependencies.DBScale
+{
+    public delegate void SendPartProgressChangedHandler(object sender, SendPartProgressChangedEventArgs arg);
+}

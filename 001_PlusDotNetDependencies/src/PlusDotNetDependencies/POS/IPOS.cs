@@ -1,0 +1,33 @@
+using PlusDotNetDependencies.Tools;
+
+#region Imports
+using PlusDotNetDependencies.CallerID;
+using PlusDotNetDependencies.DBScale;
+using PlusDotNetDependencies.POS.General;
+using PlusDotNetDependencies.Scales;
+using PlusDotNetDependencies.Scales.General;
+using PlusDotNetDependencies.Scales.Sadr;
+using PlusDotNetDependencies.Scales.Takin;
+using PlusDotNetDependencies.SecondDisplay;
+using PlusDotNetDependencies.VBHelper;
+#endregion
+
+namespace PlusDotNetDependencies.POS
+{
+    public delegate void POSResponseHandler(POSResponse response);
+
+    public interface IPOS
+    {
+        event POSResponseHandler POSResponsed;
+
+        /// <summary>
+        /// بر اساس نوع دستگاه و اتصالی که انتخاب می شود به کارتخوان متصل می شود
+        /// </summary>
+        /// <param name="connectionInfo"></param>
+        /// <param name="paymentData"></param>
+        /// <returns></returns>
+        ActionResult Connect(ConnectionInfo connectionInfo, PaymentData paymentData);
+
+        void ClosePort();
+    }
+}

@@ -1,0 +1,9 @@
+namespace PlusDotNetDependencies.Scales
+{
+    public interface IScaleEvent
+    {
+        void WeightChanged(double weight, bool isStable);
+
+        void StatusChanged(string status);
+    }
+}

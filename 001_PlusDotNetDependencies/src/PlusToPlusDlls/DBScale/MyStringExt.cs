@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace PlusDotNetDependencies.DBScale
+{
+    public static class MyStringExt
+    {
+        public static string FullTrim(this string input)
+        {
+            List<char> myInput = input.ToArray().ToList();
+            myInput.RemoveAll(x => (int)x == 8207);
+            return new string(myInput.ToArray());
+        }
+    }
+}

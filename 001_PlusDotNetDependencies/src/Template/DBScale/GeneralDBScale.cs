@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using PlusDotNetDependencies.DBScale.Mahak;
+using PlusDotNetDependencies.DBScale.Sadr;
+using PlusDotNetDependencies.Scales.General;
+using PlusDotNetDependencies.Tools;
+
+namespace PlusDotNetDependencies.DBScale
+{
+    public class DBScaleConnectionInfo
+    {
+        public string Server { get; set; }
+        public string Database { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+
+        public ScaleConnectionMethod ConnectionMethod { get; set; }
+        public string IP { get; set; }
+        public byte SerialPort { get; set; }
+    }
+    public class GeneralDBScale: IGeneralDBScale
+    {
+        public event SendPartProgressChangedHandler SendPartProgressChanged;
+
+        public void DeletePatrs(ScaleType scaleType, IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
+        {
+            GetScale(scaleType).DeletePatrs(parts, dBScaleConnection);
+        }
+
+        private IDBScale GetScale(ScaleType scaleType)
+        {
+            switch (scaleType)
+            {
+                case ScaleType.Sadr:
+                    return new SadrDBScale();
+                case ScaleType.Mahak:
+                    return new MahakDBScale();
+                case ScaleType.Takin:
+                default:
+                    throw new ArgumentException();
+            }
+        }
+
+        public ActionResultOfSalesInvoice GetSalesInvoice(ScaleType scaleType, string totalBarcode, DBScaleConnectionInfo dBScaleConnection)
+        {
+            return GetScale(scaleType).GetSalesInvoice(totalBarcode, dBScaleConnection);
+        }
+
+        
+        public ActionResult SendPatrs(ScaleType scaleType, IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
+        {
+            return GetScale(scaleType).SendPatrs(parts, dBScaleConnection);
+        }
+    }
+
+    public class SendPartProgressChangedEventArgs : EventArgs
+    {
+        public Part Part { get; set; }
+        public int SentPersent { get; set; }
+        public bool Success { get; set; }
+    }
+}

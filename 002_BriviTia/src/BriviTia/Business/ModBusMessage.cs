@@ -1,0 +1,234 @@
+using System;
+
+namespace BriviTia.Business
+{
+	public class ModBusMessage
+	{
+		public const byte DefaultAddress = 1;
+
+		public ModBusMessage(byte[] rawMessage)
+		{
+			if (this.InitializeRecieveMessage(rawMessage))
+			{
+				if (this.VerifyCRC())
+				{
+					if (this.ExtractData())
+					{
+						this.Status = ModBusMessage.MessageStatus.Valid;
+						return;
+					}
+					this.Status = ModBusMessage.MessageStatus.InvalidData;
+					return;
+				}
+				else
+				{
+					this.Status = ModBusMessage.MessageStatus.InvalidCRC;
+				}
+			}
+		}
+
+		public ModBusMessage(ModBusMessage.Functions currentDunction)
+		{
+			this.createOutputMessage(currentDunction);
+		}
+
+		public static bool ZeroRealDataSaved { get; private set; }
+
+		public static int ZeroRealData { get; private set; }
+
+		public ModBusMessage.MessageStatus Status { get; private set; }
+
+		public ModBusMessage.Functions Function { get; private set; }
+
+		public byte Address { get; private set; }
+
+		public byte[] Data { get; private set; }
+
+		public double Weight { get; private set; }
+
+		public int RealData { get; private set; }
+
+		public byte[] CRCData
+		{
+			get
+			{
+				byte[] array = new byte[this.Data.Length + 2];
+				array[0] = Convert.ToByte(this.Function);
+				array[1] = this.Length;
+				int num = 0;
+				for (int i = 2; i < 2 + this.Data.Length; i++)
+				{
+					array[i] = this.Data[num];
+					num++;
+				}
+				return array;
+			}
+		}
+
+		public byte[] MessageData
+		{
+			get
+			{
+				byte[] array = new byte[this.Data.Length + 5];
+				array[0] = this.Address;
+				array[1] = Convert.ToByte(this.Function);
+				array[2] = this.Length;
+				int num = 0;
+				for (int i = 3; i < 3 + this.Data.Length; i++)
+				{
+					array[i] = this.Data[num];
+					num++;
+				}
+				array[array.Length - 2] = this.CRC[0];
+				array[array.Length - 1] = this.CRC[1];
+				return array;
+			}
+		}
+
+		public byte Length { get; private set; }
+
+		public byte[] CRC { get; private set; }
+
+		public byte[] RawMessage { get; private set; }
+
+		private void createOutputMessage(ModBusMessage.Functions function)
+		{
+			this.Address = 1;
+			this.Function = function;
+			this.Length = 1;
+			this.Data = new byte[1];
+			this.Data[0] = 0;
+			ushort value = Crc16.ComputeCrc(this.CRCData);
+			this.CRC = BitConverter.GetBytes(value);
+			byte b = this.CRC[0];
+			this.CRC[0] = this.CRC[1];
+			this.CRC[1] = b;
+		}
+
+		public bool InitializeRecieveMessage(byte[] rawMessage)
+		{
+			this.RawMessage = rawMessage;
+			if (rawMessage.Length < 5)
+			{
+				this.Status = ModBusMessage.MessageStatus.InvalidMessageLength;
+				return false;
+			}
+			this.Address = rawMessage[0];
+			if (this.Address != 1)
+			{
+				this.Status = ModBusMessage.MessageStatus.InvalidAddress;
+				return false;
+			}
+			try
+			{
+				this.Function = (ModBusMessage.Functions)Enum.Parse(typeof(ModBusMessage.Functions), rawMessage[1].ToString());
+			}
+			catch (Exception)
+			{
+				this.Status = ModBusMessage.MessageStatus.InvalidFunction;
+				return false;
+			}
+			this.Length = rawMessage[2];
+			try
+			{
+				int num = 0;
+				this.Data = new byte[(int)this.Length];
+				for (int i = 3; i < (int)(this.Length + 3); i++)
+				{
+					this.Data[num] = rawMessage[i];
+					num++;
+				}
+			}
+			catch (Exception)
+			{
+				this.Status = ModBusMessage.MessageStatus.InvalidData;
+				return false;
+			}
+			try
+			{
+				this.CRC = new byte[2];
+				this.CRC[1] = rawMessage[this.Data.Length + 3];
+				this.CRC[0] = rawMessage[this.Data.Length + 4];
+			}
+			catch (Exception)
+			{
+				this.Status = ModBusMessage.MessageStatus.InvalidCRC;
+				return false;
+			}
+			return true;
+		}
+
+		private bool VerifyCRC()
+		{
+			try
+			{
+				ushort num = Crc16.ComputeCrc(this.CRCData);
+				ushort num2 = BitConverter.ToUInt16(this.CRC, 0);
+				return num == num2;
+			}
+			catch (Exception)
+			{
+			}
+			return false;
+		}
+
+		private bool ExtractData()
+		{
+			string text = "";
+			for (int i = 0; i < this.Data.Length; i++)
+			{
+				text += Convert.ToChar(this.Data[i]).ToString();
+			}
+			switch (this.Function)
+			{
+			case ModBusMessage.Functions.GetWeight:
+			{
+				double num = 0.0;
+				int num2 = 0;
+				string[] array = text.Split(new char[]
+				{
+					','
+				}, StringSplitOptions.RemoveEmptyEntries);
+				if (double.TryParse(array[0], out num) && int.TryParse(array[1], out num2))
+				{
+					this.Weight = num;
+					this.RealData = num2;
+					if (!ModBusMessage.ZeroRealDataSaved && num == 0.0)
+					{
+						ModBusMessage.ZeroRealData = num2;
+						ModBusMessage.ZeroRealDataSaved = true;
+					}
+					return true;
+				}
+				return false;
+			}
+			default:
+				return text.Length == 1 && text[0] == '0';
+			}
+		}
+
+		public enum Functions
+		{
+			GetWeight = 20,
+			Reset,
+			IsOnline,
+			Error = 24,
+			CalibrationStart = 32,
+			CalibrationPutWeight = 35,
+			CalibrationError = 33,
+			CalbrationSuccess,
+			GetRealData = 37,
+			SetZero
+		}
+
+		public enum MessageStatus
+		{
+			InvalidAddress,
+			InvalidFunction,
+			InvalidData,
+			InvalidCRC,
+			InvalidMessageLength,
+			Valid
+		}
+	}
+}
