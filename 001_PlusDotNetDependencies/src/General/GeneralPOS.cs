@@ -31,7 +31,7 @@ namespace PlusDotNetDependencies.POS.General
                 case POSType.Eghtesad:
                     _pos = new EghtesadNovin.EghtesadNovinPOS();
                     break;
-                case POSType.IranKish:
+                case POSType.Irankish:
                     _pos = new IranKish.IranKishPOS();
                     break;
                 case POSType.Pasargad:

@@ -14,7 +14,7 @@ namespace PlusDotNetDependencies.POS
                 AcceptorCode = connectionInfo.AcceptorCode,
                 TerminalNumber = connectionInfo.TerminalNumber
             };
-            if (connectionInfo.Type == ConnectionType.SerialPort)
+            if (connectionInfo.Type == ConnectionType.Serial)
             {
                 return ConnectToSerial(connectionInfo.COM, paymentData, deviceInfo);
             }

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PlusDotNetDependencies.Tools;
-using static PlusDotNetDependencies.POS.POSMessages;
 
 namespace PlusDotNetDependencies.POS.Behpardakht
 {

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using PlusDotNetDependencies.PersianDate;
 using PlusDotNetDependencies.POS.Pasargad;
 using PlusDotNetDependencies.Tools;
-using static PlusDotNetDependencies.POS.POSMessages;
 using PosInterface;
 
 namespace PlusDotNetDependencies.POS.IranKish

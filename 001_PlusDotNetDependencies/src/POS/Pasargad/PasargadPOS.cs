@@ -1,6 +1,5 @@
 using System;
 using PlusDotNetDependencies.Tools;
-using static PlusDotNetDependencies.POS.POSMessages;
 
 namespace PlusDotNetDependencies.POS.Pasargad
 {

@@ -23,6 +23,12 @@ namespace PlusDotNetDependencies.POS.General
         Sayankart = 12,
         Sepehr = 13,
         Zarinpal = 14,
-        OmidPay = 15
+        OmidPay = 15,
+        Melli = 16,
+        Eghtesad = 17,
+        AsanPardakht = 18,
+        Saderat = 19,
+        Ayan = 20,
+        Day = 21
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using BriviTia;
-using BriviTia.Business.Scale;
+using static BriviTia.Business.Scale;
 
 namespace PlusDotNetDependencies.Scales.Takin
 {
@@ -44,7 +44,7 @@ namespace PlusDotNetDependencies.Scales.Takin
                 WeightChanged?.Invoke(_scaleManager.CurrentScale.Weight, _scaleManager.CurrentScale.WeightIsStable);
                 StatusChanged?.Invoke(_scaleManager.CurrentScale.Status.ToString());
             }
-            else if (e.PropertyName == NotificationProperties.Connection.ToString())
+            else if (e.PropertyName == NotificationProperties.Status.ToString())
             {
                 StatusChanged?.Invoke(_scaleManager.CurrentScale.Status.ToString());
             }

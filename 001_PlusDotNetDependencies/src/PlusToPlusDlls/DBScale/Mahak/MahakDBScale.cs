@@ -56,7 +56,7 @@ namespace PlusDotNetDependencies.DBScale.Mahak
                 if (!TestConnection(dBScaleConnection))
                     return ActionResult.UnSuccessResult("مشکل در ارتباط با پایگاه داده ترازو. لطفا تنظیمات اتصال را بررسی کنید.");
 
-                if (dBScaleConnection.ConnectionMethod == ScaleConnectionMethod.NotDefined)
+                if (dBScaleConnection.ConnectionMethod == ScaleConnectionMethod.None)
                     return ActionResult.UnSuccessResult("نوع ارتباط با ترازو مشخص نشده است.");
 
                 if (dBScaleConnection.ConnectionMethod == ScaleConnectionMethod.Wifi && !IPAddress.TryParse(dBScaleConnection.IP, out IPAddress address))

@@ -166,11 +166,11 @@ namespace PlusDotNetDependencies.Manshour
                     return ManshourPosType.SadadBluebird;
                 case POSType.Parsian:
                     return ManshourPosType.ParsianBitelIc3300;
-                case POSType.Pardakht:
+                case POSType.Pardakhtnovin:
                     return ManshourPosType.PardakhtNovinTosans80Plus;
-                case POSType.IranKish:
+                case POSType.Irankish:
                     return ManshourPosType.IranKishIngenico5100;
-                case POSType.BehPardakht:
+                case POSType.Behpardakht:
                     return ManshourPosType.BehPardakhtVeriFoneVx520;
                 case POSType.Fanava:
                     return ManshourPosType.FanavaTosans80;

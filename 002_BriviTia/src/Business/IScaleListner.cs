@@ -1,0 +1,15 @@
+namespace BriviTia.Business
+{
+    public interface IScaleListner
+    {
+        void GetWeight();
+
+        void SetZero();
+
+        void Reset();
+
+        void Calibrate();
+
+        bool ClosePort();
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Threading;
+using PlusDotNetDependencies.PersianDate;
+using PlusDotNetDependencies.POS;
+using PlusDotNetDependencies.POS.General;
+using PlusDotNetDependencies.Tools;
+
+namespace PlusDotNetDependencies.Example
+{
+    // Plays the host program's part (the VB6 point-of-sale application): creates the library's COM classes,
+    // runs one job with the inputs given on the command line and prints what comes back, events included.
+    internal static class Program
+    {
+        private const string Usage = @"usage: mono Example.exe JOB ARGS
+  encrypt TEXT KEY8 | decrypt TEXT KEY8
+  date yyyy/MM/dd (Gregorian, to Persian and back)
+  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT";
+
+        private static int Main(string[] args)
+        {
+            switch (args.FirstOrDefault())
+            {
+                case "encrypt":
+                    Console.WriteLine(new EncryptionTool().EncryptString(args[1], args[2]));
+                    return 0;
+                case "decrypt":
+                    Console.WriteLine(new EncryptionTool().DecryptString(args[1], args[2]));
+                    return 0;
+                case "date":
+                    var converter = new PersianDateConverter();
+                    var persian = converter.GetPersianDateStringCombined(args[1], "yyyy/MM/dd");
+                    Console.WriteLine(persian + " = " + converter.GetGeorgianDateStringCombined(persian));
+                    return 0;
+                case "pay":
+                    return Pay(int.Parse(args[1]), args[2], args[3], args[4]);
+                default:
+                    Console.WriteLine(Usage);
+                    return 2;
+            }
+        }
+
+        private static int Pay(int posTypeID, string connection, string address, string amount)
+        {
+            var answered = new ManualResetEventSlim();
+            var pos = new GeneralPOS();
+            pos.POSResponsed += response => { Print("POSResponsed", response); answered.Set(); };
+            var connectionInfo = new ConnectionInfo { Type = connection == "lan" ? ConnectionType.LAN : ConnectionType.Serial, COM = address };
+            if (connectionInfo.Type == ConnectionType.LAN)
+            {
+                connectionInfo.IPAddress = address.Split(':')[0];
+                connectionInfo.Port = address.Split(':')[1];
+            }
+            var result = pos.Connect(posTypeID, connectionInfo, new PaymentData { Amount = amount, Customer = "", TransactionNO = "1", Date = DateTime.Now.ToString("yyyy/MM/dd") });
+            Print("Connect", result);
+            var ok = result.IsSuccess && answered.Wait(TimeSpan.FromSeconds(60));
+            pos.Close();
+            return ok ? 0 : 1;
+        }
+
+        private static void Print(string name, object value)
+        {
+            Console.WriteLine(name + ": " + string.Join(", ", value.GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(value))));
+        }
+    }
+}
