@@ -4,7 +4,9 @@ using System.Threading;
 using PlusDotNetDependencies.PersianDate;
 using PlusDotNetDependencies.POS;
 using PlusDotNetDependencies.POS.General;
+using PlusDotNetDependencies.SecondDisplay;
 using PlusDotNetDependencies.Tools;
+using PlusDotNetDependencies.VBHelper;
 
 namespace PlusDotNetDependencies.Example
 {
@@ -15,7 +17,10 @@ namespace PlusDotNetDependencies.Example
         private const string Usage = @"usage: mono Example.exe JOB ARGS
   encrypt TEXT KEY8 | decrypt TEXT KEY8
   date yyyy/MM/dd (Gregorian, to Persian and back)
-  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT";
+  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT
+  notifications RELEASEKEY DISPLAYKEY (images go to NotificationImages beside Example.exe)
+  tax enqueue|inquiry|bulkenqueue|bulkinquiry JSON
+  display IP (sends start, one item and end to the second display on TCP 55545)";
 
         private static int Main(string[] args)
         {
@@ -34,6 +39,30 @@ namespace PlusDotNetDependencies.Example
                     return 0;
                 case "pay":
                     return Pay(int.Parse(args[1]), args[2], args[3], args[4]);
+                case "notifications":
+                    var answered = new ManualResetEventSlim();
+                    var helper = new GeneralVBHelper();
+                    helper.GetJson += json => { Console.WriteLine("GetJson: " + json); answered.Set(); };
+                    helper.GetError += message => { Console.WriteLine("GetError: " + message); answered.Set(); };
+                    helper.GetNotificatoins(args[1], args[2]);
+                    return answered.Wait(TimeSpan.FromSeconds(60)) ? 0 : 1;
+                case "tax":
+                    var tax = new GeneralVBHelper();
+                    var calls = new Func<string, string>[] { tax.TaxEnqueue, tax.TaxInquiry, tax.TaxBulkEnqueue, tax.TaxBulkInquiry };
+                    Console.WriteLine(calls[Array.IndexOf(new[] { "enqueue", "inquiry", "bulkenqueue", "bulkinquiry" }, args[1])](args[2]));
+                    return 0;
+                case "display":
+                    var display = new ManshourSecondDisplay();
+                    var connected = display.Connect(args[1]);
+                    Print("Connect", connected);
+                    if (!connected.IsSuccess)
+                    {
+                        return 1;
+                    }
+                    display.SendItem(1, "نان بربری", 2, "15000");
+                    display.End("30000", 0, 2700);
+                    Console.WriteLine("sent: start, ID_1--nm_نان بربری--cn_2--pr_15000, end--30000--0--2700");
+                    return 0;
                 default:
                     Console.WriteLine(Usage);
                     return 2;
