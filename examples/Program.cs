@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
+using PlusDotNetDependencies.Manshour;
 using PlusDotNetDependencies.PersianDate;
 using PlusDotNetDependencies.POS;
 using PlusDotNetDependencies.POS.General;
@@ -15,10 +18,17 @@ namespace PlusDotNetDependencies.Example
         private const string Usage = @"usage: mono Example.exe JOB ARGS
   encrypt TEXT KEY8 | decrypt TEXT KEY8
   date yyyy/MM/dd (Gregorian, to Persian and back)
-  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT";
+  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT
+  manshour COMPORTNUMBER BAUD AMOUNT [POSTYPEID, default 2] | led logo|money on|off (the Manshour Simin box)
+  (DECLINE=51 in the environment has the stand-in terminal or box decline with that code)";
+
+        // The Manshour box stand-in's call that a run uses to have the box decline (stubs/DllTechnoCaller.c).
+        [DllImport("DllTechnoCaller.dll")]
+        private static extern void StubSetDeclineCode(string code);
 
         private static int Main(string[] args)
         {
+            Stubs.StubTerminal.DeclineCode = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DECLINE")) ? null : Environment.GetEnvironmentVariable("DECLINE");
             switch (args.FirstOrDefault())
             {
                 case "encrypt":
@@ -34,6 +44,14 @@ namespace PlusDotNetDependencies.Example
                     return 0;
                 case "pay":
                     return Pay(int.Parse(args[1]), args[2], args[3], args[4]);
+                case "manshour":
+                    return Manshour(int.Parse(args[1]), int.Parse(args[2]), args[3], args.Length > 4 ? int.Parse(args[4]) : 2);
+                case "led":
+                    var box = new ManshourPOS();
+                    if (args[1] == "logo") box.ReverseLogoLEDState(args[2] == "on"); else box.ReverseMoneyLEDState(args[2] == "on");
+                    box.Dispose();
+                    Console.WriteLine("SetLed sent: " + args[1] + " " + args[2]);
+                    return 0;
                 default:
                     Console.WriteLine(Usage);
                     return 2;
@@ -56,6 +74,29 @@ namespace PlusDotNetDependencies.Example
             var ok = result.IsSuccess && answered.Wait(TimeSpan.FromSeconds(60));
             pos.Close();
             return ok ? 0 : 1;
+        }
+
+        // MT's WinForms Timer polls the box: create it on an STA thread that runs a message loop, as the host does.
+        private static int Manshour(int comPortNumber, int baudRate, string amount, int posTypeID)
+        {
+            StubSetDeclineCode(Stubs.StubTerminal.DeclineCode);
+            var answered = false;
+            var thread = new Thread(() =>
+            {
+                var pos = new ManshourPOS();
+                pos.POSResponsed += response => { Print("POSResponsed", response); answered = true; };
+                var result = pos.ConnectToSerial((POSType)posTypeID, comPortNumber, baudRate, new PaymentData { Amount = amount, Merchant = "", Customer = "", TransactionNO = "1", Date = DateTime.Now.ToString("yyyy/MM/dd") });
+                Print("ConnectToSerial", result);
+                for (var end = DateTime.Now.AddSeconds(60); result.IsSuccess && !answered && DateTime.Now < end; Thread.Sleep(20))
+                {
+                    Application.DoEvents();
+                }
+                pos.Dispose();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            return answered ? 0 : 1;
         }
 
         private static void Print(string name, object value)

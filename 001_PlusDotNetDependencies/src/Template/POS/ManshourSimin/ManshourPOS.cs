@@ -17,7 +17,7 @@ namespace PlusDotNetDependencies.Manshour
 
     public class ManshourPOS : POS.ManshourSimin.IManshourPOS
     {
-        public event POSResponseHandler PosResponsed;
+        public event POSResponseHandler POSResponsed;
         public ManshourPOS()
         {
             MT.Instance.PosResponsed += Instance_PosResponsed;
@@ -25,7 +25,7 @@ namespace PlusDotNetDependencies.Manshour
 
         private void Instance_PosResponsed(POSResponse response)
         {
-            PosResponsed?.Invoke(response);
+            POSResponsed?.Invoke(response);
         }
 
         public ActionResult ConnectToSerial(POSType posType, int comPortNumber, int baudRate, PaymentData paymentData)
@@ -406,12 +406,12 @@ namespace PlusDotNetDependencies.Manshour
 
                         if (responseCode.Equals("0"))
                         {
-                            PosResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount),
-                                Encoding.Default.GetString(posCardNumber), "", "", Encoding.Default.GetString(posRefNumber), Encoding.Default.GetString(posResponseCode), "", Encoding.Default.GetString(posTraceNumber)));
+                            PosResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
+                                Encoding.Default.GetString(posCardNumber).Replace("\0", string.Empty), "", "", Encoding.Default.GetString(posRefNumber).Replace("\0", string.Empty), responseCode, "", Encoding.Default.GetString(posTraceNumber).Replace("\0", string.Empty)));
                         }
                         else
                         {
-                            PosResponsed.Invoke(POSResponse.UnSuccessd(Encoding.Default.GetString(posResponseCode),
+                            PosResponsed.Invoke(POSResponse.UnSuccessd(responseCode,
                                 statusMesage));
                         }
                         break;
