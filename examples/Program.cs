@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
 using System.Threading;
+using PlusDotNetDependencies.DBScale;
+using PlusDotNetDependencies.DBScale.Mahak;
 using PlusDotNetDependencies.PersianDate;
 using PlusDotNetDependencies.POS;
 using PlusDotNetDependencies.POS.General;
+using PlusDotNetDependencies.Scales.General;
 using PlusDotNetDependencies.Tools;
 
 namespace PlusDotNetDependencies.Example
@@ -15,7 +18,10 @@ namespace PlusDotNetDependencies.Example
         private const string Usage = @"usage: mono Example.exe JOB ARGS
   encrypt TEXT KEY8 | decrypt TEXT KEY8
   date yyyy/MM/dd (Gregorian, to Persian and back)
-  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT";
+  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT
+  dbscale-send sadr|mahak SERVER,PORT DB USER PASS ID:TITLE:BARCODE:PRICE... (Mahak over Wifi, 127.0.0.1 = host 1)
+  dbscale-invoice sadr|mahak SERVER,PORT DB USER PASS TOTALBARCODE
+  dbscale-weight SERVER,PORT DB USER PASS SECONDS (Mahak host 1)";
 
         private static int Main(string[] args)
         {
@@ -34,6 +40,18 @@ namespace PlusDotNetDependencies.Example
                     return 0;
                 case "pay":
                     return Pay(int.Parse(args[1]), args[2], args[3], args[4]);
+                case "dbscale-send":
+                case "dbscale-invoice":
+                    return DBScale(args[0], (ScaleType)Enum.Parse(typeof(ScaleType), args[1], true), ScaleInfo(args, 2), args.Skip(6).ToArray());
+                case "dbscale-weight":
+                    using (var mahak = new MahakDBScale())
+                    {
+                        mahak.WeightChanged += (weight, isStable) => Console.WriteLine($"WeightChanged: weight={weight}, isStable={isStable}");
+                        mahak.Connect(ScaleInfo(args, 1));
+                        Thread.Sleep(int.Parse(args[5]) * 1000);
+                        Console.WriteLine("GetWeight: " + mahak.GetWeight(ScaleInfo(args, 1)));
+                    }
+                    return 0;
                 default:
                     Console.WriteLine(Usage);
                     return 2;
@@ -56,6 +74,32 @@ namespace PlusDotNetDependencies.Example
             var ok = result.IsSuccess && answered.Wait(TimeSpan.FromSeconds(60));
             pos.Close();
             return ok ? 0 : 1;
+        }
+
+        private static DBScaleConnectionInfo ScaleInfo(string[] args, int at) => new DBScaleConnectionInfo
+        {
+            Server = args[at], Database = args[at + 1], UserName = args[at + 2], Password = args[at + 3], ConnectionMethod = ScaleConnectionMethod.Wifi, IP = "127.0.0.1"
+        };
+
+        private static int DBScale(string job, ScaleType scaleType, DBScaleConnectionInfo info, string[] rest)
+        {
+            var scale = new GeneralDBScale();
+            scale.SendPartProgressChanged += (sender, arg) => Console.WriteLine($"SendPartProgressChanged: Part={arg.Part.ID}, SentPersent={arg.SentPersent}, Success={arg.Success}");
+            if (job == "dbscale-invoice")
+            {
+                var invoice = scale.GetSalesInvoice(scaleType, rest[0], info);
+                Print("GetSalesInvoice", invoice);
+                if (invoice.IsSuccess)
+                {
+                    Print("SalesInvoice", invoice.Result);
+                    invoice.Result.Items.ForEach(item => Print("SalesInvoiceItem", item));
+                }
+                return invoice.IsSuccess ? 0 : 1;
+            }
+            var parts = rest.Select(part => part.Split(':')).Select(p => new Part { ID = int.Parse(p[0]), Title = p[1], Barcode = p[2], SalesPrice = decimal.Parse(p[3]), IsActive = true });
+            var result = scale.SendPatrs(scaleType, parts.ToList(), info);
+            Print("SendPatrs", result);
+            return result.IsSuccess ? 0 : 1;
         }
 
         private static void Print(string name, object value)

@@ -32,13 +32,19 @@ namespace PlusDotNetDependencies.DBScale
             switch (scaleType)
             {
                 case ScaleType.Sadr:
-                    return new SadrDBScale();
+                    return HandOn(new SadrDBScale());
                 case ScaleType.Mahak:
-                    return new MahakDBScale();
+                    return HandOn(new MahakDBScale());
                 case ScaleType.Takin:
                 default:
                     throw new ArgumentException();
             }
+        }
+
+        private IDBScale HandOn(IDBScale scale)
+        {
+            scale.SendPartProgressChanged += (sender, arg) => SendPartProgressChanged?.Invoke(this, arg);
+            return scale;
         }
 
         public ActionResultOfSalesInvoice GetSalesInvoice(ScaleType scaleType, string totalBarcode, DBScaleConnectionInfo dBScaleConnection)
