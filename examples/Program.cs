@@ -1,9 +1,12 @@
 using System;
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using PlusDotNetDependencies.PersianDate;
 using PlusDotNetDependencies.POS;
 using PlusDotNetDependencies.POS.General;
+using PlusDotNetDependencies.Scales.General;
 using PlusDotNetDependencies.Tools;
 
 namespace PlusDotNetDependencies.Example
@@ -15,7 +18,9 @@ namespace PlusDotNetDependencies.Example
         private const string Usage = @"usage: mono Example.exe JOB ARGS
   encrypt TEXT KEY8 | decrypt TEXT KEY8
   date yyyy/MM/dd (Gregorian, to Persian and back)
-  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT";
+  pay POSTYPEID lan IP:PORT AMOUNT | pay POSTYPEID serial COMPORT AMOUNT
+  scale Takin|NewTackin|Sadr|Mahak PORT [WEIGHT] (prints weights and statuses until Enter or 60 s;
+        WEIGHT plays the stand-ins' scale: Sadr reads it, Mahak has WEIGHT grams at 127.0.0.1)";
 
         private static int Main(string[] args)
         {
@@ -34,6 +39,8 @@ namespace PlusDotNetDependencies.Example
                     return 0;
                 case "pay":
                     return Pay(int.Parse(args[1]), args[2], args[3], args[4]);
+                case "scale":
+                    return Scale((ScaleType)Enum.Parse(typeof(ScaleType), args[1], true), args[2], args.ElementAtOrDefault(3));
                 default:
                     Console.WriteLine(Usage);
                     return 2;
@@ -56,6 +63,49 @@ namespace PlusDotNetDependencies.Example
             var ok = result.IsSuccess && answered.Wait(TimeSpan.FromSeconds(60));
             pos.Close();
             return ok ? 0 : 1;
+        }
+
+        private static int Scale(ScaleType scaleType, string port, string weight)
+        {
+            var scale = new GeneralScale();
+            scale.WeightChanged += (grams, isStable) => Print("WeightChanged", new { weight = grams, isStable });
+            scale.StatusChanged += status => Print("StatusChanged", new { status });
+            if (scaleType == ScaleType.Mahak && weight != null)
+            {
+                NewDLL.NewMahakScale.PlaceScale("127.0.0.1", int.Parse(weight)); // before Start: its search runs once
+            }
+            scale.Start(scaleType, port);
+            PumpSerial(scale, scaleType == ScaleType.Takin ? "_scale._scaleManager.listener._serialPort" : "_scale._port");
+            if (scaleType == ScaleType.Sadr && weight != null)
+            {
+                SadrPosScale.PosScaleDevice.DeliverWeight(weight);
+            }
+            var enter = new ManualResetEventSlim();
+            new Thread(() => { if (Console.ReadLine() != null) enter.Set(); }) { IsBackground = true }.Start();
+            enter.Wait(TimeSpan.FromSeconds(60));
+            scale.Dispose();
+            return 0;
+        }
+
+        // Mono never raises SerialPort.DataReceived (STUBS.md): under Mono, raise it as Windows does while bytes
+        // wait on the serial port found from owner along a path of fields (none for the scales that have no port).
+        private static void PumpSerial(object owner, string fieldPath)
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+            var raise = typeof(SerialPort).GetMethod("OnDataReceived", flags, null, new[] { typeof(SerialDataReceivedEventArgs) }, null);
+            var chars = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), flags, null, new object[] { SerialData.Chars }, null);
+            new Thread(() =>
+            {
+                while (Type.GetType("Mono.Runtime") != null)
+                {
+                    var port = fieldPath.Split('.').Aggregate(owner, (o, name) => { var f = o?.GetType().GetField(name, flags); return f?.GetValue(f.IsStatic ? null : o); }) as SerialPort;
+                    try
+                    {
+                        if (port != null && port.IsOpen && port.BytesToRead > 0) raise.Invoke(port, new[] { chars }); else Thread.Sleep(20);
+                    }
+                    catch (InvalidOperationException) { } // closed meanwhile
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private static void Print(string name, object value)

@@ -14,6 +14,7 @@ namespace PlusDotNetDependencies.Tests
     {
         private readonly Process _socat;
         private readonly string _folder;
+        private readonly FileStream _writer;
         private volatile bool _stopped;
 
         public SerialHarness()
@@ -28,6 +29,8 @@ namespace PlusDotNetDependencies.Tests
                 Thread.Sleep(50);
             }
             Device = new FileStream(devicePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            // Writes go through a stream of their own: Mono's FileStream writes back what it read before a write.
+            _writer = new FileStream(devicePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
         }
 
         public string PortName { get; }
@@ -36,8 +39,8 @@ namespace PlusDotNetDependencies.Tests
 
         public void Write(byte[] data)
         {
-            Device.Write(data, 0, data.Length);
-            Device.Flush();
+            _writer.Write(data, 0, data.Length);
+            _writer.Flush();
         }
 
         public void Write(string text)
@@ -66,7 +69,7 @@ namespace PlusDotNetDependencies.Tests
         // along a path of field names, such as "_scaleManager.listener._serialPort".
         public void Pump(object owner, string fieldPath)
         {
-            var onDataReceived = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance);
+            var onDataReceived = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(SerialDataReceivedEventArgs) }, null);
             var chars = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { SerialData.Chars }, null);
             new Thread(() =>
             {
@@ -104,6 +107,7 @@ namespace PlusDotNetDependencies.Tests
         {
             _stopped = true;
             Device.Dispose();
+            _writer.Dispose();
             if (!_socat.HasExited)
             {
                 _socat.Kill();
