@@ -1,5 +1,7 @@
 using System;
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -31,6 +33,8 @@ namespace PlusDotNetDependencies.Example
   dbscale-send sadr|mahak SERVER,PORT DB USER PASS ID:TITLE:BARCODE:PRICE... (Mahak over Wifi, 127.0.0.1 = host 1)
   dbscale-invoice sadr|mahak SERVER,PORT DB USER PASS TOTALBARCODE
   dbscale-weight SERVER,PORT DB USER PASS SECONDS (Mahak host 1)
+  scale Takin|NewTackin|Sadr|Mahak PORT [WEIGHT] (prints weights and statuses until Enter or 60 s;
+        WEIGHT plays the stand-ins' scale: Sadr reads it, Mahak has WEIGHT grams at 127.0.0.1)
   (DECLINE=51 in the environment has the stand-in terminal or box decline with that code)";
 
         // The Manshour box stand-in's call that a run uses to have the box decline (stubs/DllTechnoCaller.c).
@@ -99,6 +103,8 @@ namespace PlusDotNetDependencies.Example
                         Console.WriteLine("GetWeight: " + mahak.GetWeight(ScaleInfo(args, 1)));
                     }
                     return 0;
+                case "scale":
+                    return Scale((ScaleType)Enum.Parse(typeof(ScaleType), args[1], true), args[2], args.ElementAtOrDefault(3));
                 default:
                     Console.WriteLine(Usage);
                     return 2;
@@ -118,6 +124,7 @@ namespace PlusDotNetDependencies.Example
             }
             var result = pos.Connect(posTypeID, connectionInfo, new PaymentData { Amount = amount, Customer = "", TransactionNO = "1", Date = DateTime.Now.ToString("yyyy/MM/dd") });
             Print("Connect", result);
+            PumpSerial(pos, "_pos._port"); // Eghtesad Novin's own serial port
             var ok = result.IsSuccess && answered.Wait(TimeSpan.FromSeconds(60));
             pos.Close();
             return ok ? 0 : 1;
@@ -170,6 +177,49 @@ namespace PlusDotNetDependencies.Example
             var result = scale.SendPatrs(scaleType, parts.ToList(), info);
             Print("SendPatrs", result);
             return result.IsSuccess ? 0 : 1;
+        }
+
+        private static int Scale(ScaleType scaleType, string port, string weight)
+        {
+            var scale = new GeneralScale();
+            scale.WeightChanged += (grams, isStable) => Print("WeightChanged", new { weight = grams, isStable });
+            scale.StatusChanged += status => Print("StatusChanged", new { status });
+            if (scaleType == ScaleType.Mahak && weight != null)
+            {
+                NewDLL.NewMahakScale.PlaceScale("127.0.0.1", int.Parse(weight)); // before Start: its search runs once
+            }
+            scale.Start(scaleType, port);
+            PumpSerial(scale, scaleType == ScaleType.Takin ? "_scale._scaleManager.listener._serialPort" : "_scale._port");
+            if (scaleType == ScaleType.Sadr && weight != null)
+            {
+                SadrPosScale.PosScaleDevice.DeliverWeight(weight);
+            }
+            var enter = new ManualResetEventSlim();
+            new Thread(() => { if (Console.ReadLine() != null) enter.Set(); }) { IsBackground = true }.Start();
+            enter.Wait(TimeSpan.FromSeconds(60));
+            scale.Dispose();
+            return 0;
+        }
+
+        // Mono never raises SerialPort.DataReceived (STUBS.md): under Mono, raise it as Windows does while bytes
+        // wait on the serial port found from owner along a path of fields (none for the classes that have no port).
+        private static void PumpSerial(object owner, string fieldPath)
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+            var raise = typeof(SerialPort).GetMethod("OnDataReceived", flags, null, new[] { typeof(SerialDataReceivedEventArgs) }, null);
+            var chars = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), flags, null, new object[] { SerialData.Chars }, null);
+            new Thread(() =>
+            {
+                while (Type.GetType("Mono.Runtime") != null)
+                {
+                    var port = fieldPath.Split('.').Aggregate(owner, (o, name) => { var f = o?.GetType().GetField(name, flags); return f?.GetValue(f.IsStatic ? null : o); }) as SerialPort;
+                    try
+                    {
+                        if (port != null && port.IsOpen && port.BytesToRead > 0) raise.Invoke(port, new[] { chars }); else Thread.Sleep(20);
+                    }
+                    catch (InvalidOperationException) { } // closed meanwhile
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private static void Print(string name, object value)
