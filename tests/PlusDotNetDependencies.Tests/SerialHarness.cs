@@ -66,7 +66,7 @@ namespace PlusDotNetDependencies.Tests
         // along a path of field names, such as "_scaleManager.listener._serialPort".
         public void Pump(object owner, string fieldPath)
         {
-            var onDataReceived = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance);
+            var onDataReceived = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(SerialDataReceivedEventArgs) }, null);
             var chars = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { SerialData.Chars }, null);
             new Thread(() =>
             {

@@ -172,7 +172,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
             {
                 var duration = GetContentBetwen(response, "T", "@");
 
-                var dialedNumber = GetContentBetwen(response, ":", "T");
+                var dialedNumber = GetContentBetwen(response, ":", " T");
 
                 HangUped?.Invoke(currentLineInfo, int.Parse(duration), dialedNumber);
             }
