@@ -1,10 +1,12 @@
 using System;
+using System.Collections;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using PlusDotNetDependencies.CallerID;
 using PlusDotNetDependencies.DBScale;
 using PlusDotNetDependencies.DBScale.Mahak;
 using PlusDotNetDependencies.Manshour;
@@ -35,6 +37,7 @@ namespace PlusDotNetDependencies.Example
   dbscale-weight SERVER,PORT DB USER PASS SECONDS (Mahak host 1)
   scale Takin|NewTackin|Sadr|Mahak PORT [WEIGHT] (prints weights and statuses until Enter or 60 s;
         WEIGHT plays the stand-ins' scale: Sadr reads it, Mahak has WEIGHT grams at 127.0.0.1)
+  callerid TYPE PORT INDEX [SECONDS] (1 ManshourSimin, 2 TildaHID, 3 TildaRecorder, 4 Segal; events until Enter)
   (DECLINE=51 in the environment has the stand-in terminal or box decline with that code)";
 
         // The Manshour box stand-in's call that a run uses to have the box decline (stubs/DllTechnoCaller.c).
@@ -105,6 +108,8 @@ namespace PlusDotNetDependencies.Example
                     return 0;
                 case "scale":
                     return Scale((ScaleType)Enum.Parse(typeof(ScaleType), args[1], true), args[2], args.ElementAtOrDefault(3));
+                case "callerid":
+                    return CallerID(int.Parse(args[1]), args[2], int.Parse(args[3]), args.Length > 4 ? int.Parse(args[4]) : 60);
                 default:
                     Console.WriteLine(Usage);
                     return 2;
@@ -220,6 +225,70 @@ namespace PlusDotNetDependencies.Example
                     catch (InvalidOperationException) { } // closed meanwhile
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        [DllImport("DllTechnoCaller.dll")]
+        private static extern void StubQueueLineEvent(int code, int line, int value, string number);
+
+        // Connects on an STA thread running the message loop (the boxes' timers and the Tilda form need one), as the
+        // host does, and prints the events until Enter or the timeout. The stand-in boxes (1-3) are played one call on
+        // line 1, as a person at the phone would; a Segal box (4) is the device at the other end of PORT.
+        private static int CallerID(int type, string port, int index, int seconds)
+        {
+            var callerID = new GeneralCallerID();
+            callerID.DeviceStateChanged += (state, device, lines) => Print("DeviceStateChanged", new { state, device, lines });
+            callerID.Ringed += (line, rings) => Print("Ringed", new { line, rings });
+            callerID.NumberDisplaied += (line, number) => Print("NumberDisplaied", new { line, number });
+            callerID.Answered += line => Print("Answered", new { line });
+            callerID.PickUped += line => Print("PickUped", new { line });
+            callerID.DigitDialed += (line, digit) => Print("DigitDialed", new { line, digit });
+            callerID.HangUped += (line, duration, dialedNumber) => Print("HangUped", new { line, duration, dialedNumber });
+            callerID.MissedCall += (line, rings) => Print("MissedCall", new { line, rings });
+            ActionResult result = null;
+            var connected = new ManualResetEventSlim();
+            var stop = new ManualResetEventSlim();
+            var loop = new Thread(() =>
+            {
+                result = callerID.Connect(type, port, index);
+                connected.Set();
+                while (!stop.IsSet)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                callerID.Disconnect();
+            });
+            loop.SetApartmentState(ApartmentState.STA);
+            loop.Start();
+            connected.Wait();
+            Print("Connect", result);
+            if (result.IsSuccess)
+            {
+                if (type == 1)
+                {
+                    StubQueueLineEvent(6, 1, 1, null);
+                    StubQueueLineEvent(2, 1, 0, "09121234567");
+                    StubQueueLineEvent(1, 1, 0, null);
+                    StubQueueLineEvent(3, 1, 15, null);
+                }
+                if (type == 2 || type == 3)
+                {
+                    TildaCIDHID.Public.TildaBox.Deliver(new TildaCIDHID.Public.CalllogDetail { LineNumber = 1, sUpdateFileds = "Rings", Rings = "1" });
+                    TildaCIDHID.Public.TildaBox.Deliver(new TildaCIDHID.Public.CalllogDetail { LineNumber = 1, sUpdateFileds = "Number-", Number = "09121234567" });
+                    TildaCIDHID.Public.TildaBox.Deliver(new TildaCIDHID.Public.CalllogDetail { LineNumber = 1, sUpdateFileds = "Hookoff" });
+                    TildaCIDHID.Public.TildaBox.Deliver(new TildaCIDHID.Public.CalllogDetail { LineNumber = 1, sUpdateFileds = "Hookon", Duration = 15 });
+                }
+                if (type == 4)
+                {
+                    PumpSerial(((IDictionary)typeof(GeneralCallerID).GetField("_callerIDs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(callerID))[port], "serialPort");
+                }
+                var enter = new Thread(() => { if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite); }) { IsBackground = true };
+                enter.Start();
+                enter.Join(TimeSpan.FromSeconds(seconds));
+            }
+            stop.Set();
+            loop.Join();
+            return result.IsSuccess ? 0 : 1;
         }
 
         private static void Print(string name, object value)
