@@ -252,9 +252,11 @@ namespace PlusDotNetDependencies.Tests
             manager.ApplyTare();
             Assert.Equal(1.25, manager.CurrentScale.Tare);
             manager.CurrentScale.Weight = 1.0;
+            Assert.False(manager.CurrentScale.CanAddItem); // below the tare
             manager.ApplyTare();
             Assert.Equal(1.25, manager.CurrentScale.Tare);
             manager.CurrentScale.Weight = 2.0;
+            Assert.True(manager.CurrentScale.CanAddItem); // a heavier reading, past the precision
             Assert.Equal(0.75, manager.CurrentScale.DisplayWeight);
             var changes = new BlockingCollection<string>();
             manager.CurrentScale.PropertyChanged += (sender, e) => changes.Add(e.PropertyName);

@@ -44,7 +44,6 @@ namespace BriviTia.Business
 				this.weight = value;
 				this.scaleStatus = Scale.ScaleStatus.Online;
 				this.LastResponseReceiveTime = DateTime.Now;
-				this.lastRegisterdWeight = this.weight;
 				if (this.weight - this.Tare < 0.0)
 				{
 					this.CanAddItem = false;
@@ -53,6 +52,7 @@ namespace BriviTia.Business
 				{
 					this.CanAddItem = true;
 				}
+				this.lastRegisterdWeight = this.weight;
 				this.stabilityQueue.Enqueue(this.weight);
 				if (this.stabilityQueue.Count > this.StabilitySampleCount)
 				{
