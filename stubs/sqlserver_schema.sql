@@ -5,8 +5,8 @@
 -- sp_GetActions are Python functions in sqlserver_stub.py.
 
 -- Sadr: the items the scale sells, and its sales (one SADR_Total a receipt, one SADR_Detail a line).
--- No key on PluNo: DeletePatrs inserts the parts again with DeleteFlag 1, as the code does.
-CREATE TABLE dbo.SADR_Item (PluNo INT, PluUnit INT, UnitPrice DECIMAL(18,2), PluCost DECIMAL(18,2), BarFlags INT,
+-- PluNo is the item's key: SendPatrs updates the items it finds and inserts the others; DeletePatrs sets DeleteFlag.
+CREATE TABLE dbo.SADR_Item (PluNo INT PRIMARY KEY, PluUnit INT, UnitPrice DECIMAL(18,2), PluCost DECIMAL(18,2), BarFlags INT,
     ItemCode INT, IndexBarcode NVARCHAR(50), PluName NVARCHAR(100), DeleteFlag BIT);
 CREATE TABLE dbo.SADR_Total (TotalID INT PRIMARY KEY, TotalBarcode NVARCHAR(50), ReceiptNo INT, SaleDateTime DATETIME);
 CREATE TABLE dbo.SADR_Detail (TotalID INT, TransNo INT, PluNo INT, QTY FLOAT, Weight FLOAT, Uprice INT);

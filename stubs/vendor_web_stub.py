@@ -12,19 +12,25 @@ An HTTP proxy on 127.0.0.1:PORT (port from the command line): Mono reaches it th
                                           /BulkEnqueue  [JSON, ...] -> [Enqueue answer, ...]
                                           /BulkInquiry  [{"referenceNumber"}, ...] -> [Inquiry answer, ...]
     keeping what is enqueued in memory under a fresh reference ("NOT_FOUND" for an unknown one).
-It refuses CONNECT (405), so an https request through it fails. Other hosts or paths: 404; a body
-that is not the JSON asked for: 400.
+An https request comes as CONNECT: it answers 200 and speaks TLS in the tunnel with vendor_web_stub.crt
+(made for portal.vendor.example and taxapi.vendor.example; its key beside it), then serves the one request
+in it the same way. Mono checks that certificate: trust it once with `cert-sync --user stubs/vendor_web_stub.crt`
+(the tests' fixture does). Other hosts or paths: 404; a body that is not the JSON asked for: 400.
 Run: python3 stubs/vendor_web_stub.py 8118   then   http_proxy=http://127.0.0.1:8118 mono ...
 """
 import json
 import os
+import ssl
 import sys
 import threading
 import uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit
 
-NOTIFICATIONS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "notifications.json")
+HERE = os.path.dirname(os.path.abspath(__file__))
+NOTIFICATIONS = os.path.join(HERE, "notifications.json")
+TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+TLS.load_cert_chain(os.path.join(HERE, "vendor_web_stub.crt"), os.path.join(HERE, "vendor_web_stub.key"))
 PORTAL = ("portal.vendor.example:8003", "/api/Notification/GetByPlaceOfNotificationKey")
 TAX_HOST, TAX_PATH = "taxapi.vendor.example", "/api/TaxOrg/"
 
@@ -74,15 +80,22 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
+        if isinstance(self.connection, ssl.SSLSocket):
+            self.send_header("Connection", "close")  # a tunnel a request: each https call shows its certificate check
         self.end_headers()
         self.wfile.write(data)
 
     def do_CONNECT(self):
-        self.close_connection = True
-        self.send_response(405)
-        self.send_header("Content-Length", "0")
-        self.send_header("Connection", "close")
+        self.send_response(200)
         self.end_headers()
+        self.wfile.flush()
+        try:
+            self.connection = TLS.wrap_socket(self.connection, server_side=True)
+        except (ssl.SSLError, OSError):  # the client did not trust the certificate
+            self.close_connection = True
+            return
+        self.rfile = self.connection.makefile("rb")
+        self.wfile = self.connection.makefile("wb")
 
     def do_POST(self):
         url = urlsplit(self.path)

@@ -105,6 +105,30 @@ namespace PlusDotNetDependencies.Tests
             Assert.Equal("کلید موجود است", second.Message);
         }
 
+        [Fact]
+        public void AfterDisconnectTheSameBoxConnectsAgainUnderItsIndexAndHandsOnEachEventOnce()
+        {
+            Assert.True(Connect(CallerIDType.ManshourSimin, "", 5).IsSuccess);
+            UiThread.Run(() => { _callerID.Disconnect(); return true; });
+            var again = Connect(CallerIDType.ManshourSimin, "", 5);
+            Assert.True(again.IsSuccess, again.Message);
+            StubQueueLineEvent(6, 2, 1, null);
+            Expect("Ringed 5-2 1");
+            Assert.False(_events.TryTake(out var more, 1000), more);
+        }
+
+        [Fact]
+        public void ASegalConnectedAgainReleasesItsFormerPort()
+        {
+            _harness = new SerialHarness();
+            var segal = new CallerID.GeneralSrial.GeneralSrialCallerID();
+            Assert.True(UiThread.Run(() => segal.Connect(_harness.PortName)).IsSuccess);
+            var former = (SerialPort)SerialHarness.Find(segal, "serialPort");
+            Assert.True(UiThread.Run(() => segal.Connect(_harness.PortName)).IsSuccess);
+            Assert.False(former.IsOpen);
+            UiThread.Run(() => { segal.Disconnect(); return true; });
+        }
+
         // Segal: our own serial lines on a pty; each line is written once the previous one's event came.
         private object ConnectSegal()
         {

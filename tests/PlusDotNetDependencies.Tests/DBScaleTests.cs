@@ -38,7 +38,7 @@ namespace PlusDotNetDependencies.Tests
             new Part { ID = id, Title = title, Barcode = "62" + id, SalesPrice = price, BuyPrice = price - 1000, IsNumeral = numeral, IsActive = true, Discount = 5 };
 
         [Fact]
-        public void Job6_SadrSendUpdatesKnownPartsAndInsertsNewOnesThenDeleteWritesThemWithDeleteFlag()
+        public void Job6_SadrSendUpdatesKnownPartsAndInsertsNewOnesThenDeleteSetsTheirDeleteFlag()
         {
             _server.Execute(_info, "INSERT INTO SADR_Item (PluNo, PluName, UnitPrice, DeleteFlag) VALUES (1, 'old', 10, 0)");
 
@@ -46,7 +46,7 @@ namespace PlusDotNetDependencies.Tests
             _scale.DeletePatrs(ScaleType.Sadr, new[] { Part(2, "Milk", 32000.5m, true) }, _info);
 
             Assert.True(result.IsSuccess, result.Message);
-            Assert.Equal(new[] { "1|1|15000.00|14000.00|621|سیب|False", "2|2|32000.50|31000.50|622|Milk|False", "2|2|32000.50|31000.50|622|Milk|True" },
+            Assert.Equal(new[] { "1|1|15000.00|14000.00|621|سیب|False", "2|2|32000.50|31000.50|622|Milk|True" },
                 _server.Rows(_info, "SELECT PluNo, PluUnit, UnitPrice, PluCost, IndexBarcode, PluName, DeleteFlag FROM SADR_Item ORDER BY rowid"));
             Assert.Equal(new[] { "1:100:True", "2:100:True", "2:100:True" }, _progress.Select(p => p.Part.ID + ":" + p.SentPersent + ":" + p.Success));
         }

@@ -125,6 +125,10 @@ namespace PlusDotNetDependencies.Tests
             var declined = PayOverLoopback(POSType.Behpardakht, "{\"ReturnCode\":\"101\",\"ReasonCode\":\"51\"}", out request);
             Assert.False(declined.IsSuccessful);
             Assert.Equal(new[] { "101", "موجودی حساب کافي نیست" }, new[] { declined.ResponseCode, declined.Message });
+
+            var unreachable = Pay(POSType.Behpardakht, ConnectionType.LAN, "125000", VendorWebFixture.FreePort().ToString());
+            Assert.False(unreachable.IsSuccessful);
+            Assert.NotEmpty(unreachable.Message);
         }
 
         [Fact]
@@ -141,6 +145,9 @@ namespace PlusDotNetDependencies.Tests
             Assert.Equal("51", declined.ResponseCode);
 
             Assert.False(PayOverLoopback(POSType.Eghtesad, "@@PNA@@garbage", out request).IsSuccessful);
+            var dropped = PayOverLoopback(POSType.Eghtesad, null, out request);
+            Assert.False(dropped.IsSuccessful);
+            Assert.NotEmpty(dropped.Message);
         }
 
         [Fact]
@@ -152,7 +159,10 @@ namespace PlusDotNetDependencies.Tests
                 var result = Connect(POSType.Eghtesad, ConnectionType.Serial, "125000", com: serial.PortName);
                 Assert.True(result.IsSuccess, result.Message);
                 Assert.Equal("@@PNA@@01100061250000003Ali0200000000011", Encoding.ASCII.GetString(serial.Read(40, 15000)));
-                serial.Write(Pna("00000004", "000125", "210321000125", "001", "2", "0", "603799******1234", "20210321143000"));
+                var answer = Pna("00000004", "000125", "210321000125", "001", "2", "0", "603799******1234", "20210321143000");
+                serial.Write(answer.Substring(0, 30)); // the answer comes in two pieces, as a terminal's often does
+                Thread.Sleep(500);
+                serial.Write(answer.Substring(30));
                 var approved = Next();
                 Assert.True(approved.IsSuccessful);
                 Assert.Equal("210321000125", approved.ReferenceNumber);
@@ -186,7 +196,8 @@ namespace PlusDotNetDependencies.Tests
             Assert.Equal(new[] { "8", "موجودی کمتر از سفارش است" }, new[] { declined.ResponseCode, declined.Message });
         }
 
-        // Plays a LAN terminal on 127.0.0.1: takes the one request the kind sends and answers it with reply.
+        // Plays a LAN terminal on 127.0.0.1: takes the one request the kind sends and answers it with reply
+        // (null: drops the connection with a reset instead).
         private POSResponse PayOverLoopback(POSType posType, string reply, out string request)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -200,8 +211,16 @@ namespace PlusDotNetDependencies.Tests
                         var stream = client.GetStream();
                         var buffer = new byte[1024];
                         var read = stream.Read(buffer, 0, buffer.Length);
-                        var answer = Encoding.ASCII.GetBytes(reply);
-                        stream.Write(answer, 0, answer.Length);
+                        if (reply == null)
+                        {
+                            client.Client.LingerState = new LingerOption(true, 0);
+                            client.Client.Close();
+                        }
+                        else
+                        {
+                            var answer = Encoding.ASCII.GetBytes(reply);
+                            stream.Write(answer, 0, answer.Length);
+                        }
                         return Encoding.ASCII.GetString(buffer, 0, read);
                     }
                 });

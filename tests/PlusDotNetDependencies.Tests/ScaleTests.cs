@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using BriviTia;
 using BriviTia.Business;
 using PlusDotNetDependencies.Scales.General;
@@ -132,6 +133,12 @@ namespace PlusDotNetDependencies.Tests
                 pty.Pump(scale, "_scale._port");
                 pty.Write("\r\nwn0001.255 kg"); // the code takes the last line, drops "wn" and the three unit characters
                 Assert.Equal(Tuple.Create(1.255, true), Next(_weights));
+                pty.Write("\r\nwn-- kg"); // a payload that is no number, then one too short for a weight and its unit
+                Thread.Sleep(500);
+                pty.Write("\r\nwn k");
+                Thread.Sleep(500);
+                pty.Write("\r\nwn0002.500 kg");
+                Assert.Equal(Tuple.Create(2.5, true), Next(_weights));
                 scale.SetZero();
                 Assert.Equal("Z", Encoding.ASCII.GetString(pty.Read(1)));
                 scale.Dispose();

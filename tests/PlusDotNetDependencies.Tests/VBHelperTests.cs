@@ -12,7 +12,8 @@ using Xunit;
 
 namespace PlusDotNetDependencies.Tests
 {
-    // Starts stubs/vendor_web_stub.py (the vendor's web services stand-in, an HTTP proxy) on a free port.
+    // Starts stubs/vendor_web_stub.py (the vendor's web services stand-in, an HTTP proxy) on a free port,
+    // having Mono trust its certificate for the https calls, as `cert-sync --user` does by hand.
     public sealed class VendorWebFixture : IDisposable
     {
         private readonly Process _stub;
@@ -25,6 +26,7 @@ namespace PlusDotNetDependencies.Tests
                 root = Path.GetDirectoryName(root);
             }
             Stubs = Path.Combine(root, "stubs");
+            Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user vendor_web_stub.crt") { WorkingDirectory = Stubs, UseShellExecute = false }).WaitForExit();
             Port = FreePort();
             _stub = Process.Start(new ProcessStartInfo("python3", $"vendor_web_stub.py {Port}") { WorkingDirectory = Stubs, UseShellExecute = false, RedirectStandardError = true });
             _stub.BeginErrorReadLine();
@@ -80,6 +82,7 @@ namespace PlusDotNetDependencies.Tests
         public void Dispose()
         {
             WebRequest.DefaultWebProxy = _proxy;
+            ServicePointManager.ServerCertificateValidationCallback = null;
         }
 
         private JArray Notifications(string releaseKey, string displayKey)
@@ -134,6 +137,16 @@ namespace PlusDotNetDependencies.Tests
             var answers = JArray.Parse(_helper.TaxBulkInquiry(new JArray(references).ToString()));
             Assert.True(JToken.DeepEquals(invoices, new JArray(answers.Select(a => a["data"]))), answers.ToString());
             Assert.NotEqual((string)queued["referenceNumber"], (string)answers[0]["referenceNumber"]);
+        }
+
+        [Fact]
+        public void WithTheServersCertificateRefusedNeitherNotificationsNorTaxCallsGoOutInClear()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => false;
+            Assert.Throws<WebException>(() => _helper.TaxEnqueue(new JObject { ["taxid"] = "A11216049440000000003" }.ToString()));
+            _helper.GetNotificatoins("PlusPOS", "MainForm");
+            Assert.True(_errors.TryTake(out var error, TimeSpan.FromSeconds(20)), "no GetError");
+            Assert.Empty(_json);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace PlusDotNetDependencies.POS.Behpardakht
                     IpAddress = ipAddress,
                     PaymentData = paymentData,
                     Port = port
-                });
+                }).ContinueWith(task => OnPOSResponsed(POSResponse.UnSuccessd(string.Empty, task.Exception.InnerException.Message)), TaskContinuationOptions.OnlyOnFaulted);
 
                 
                 return ActionResult.SuccessResult();

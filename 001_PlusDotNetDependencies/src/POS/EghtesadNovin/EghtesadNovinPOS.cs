@@ -15,6 +15,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
         private readonly string _timeout = string.Empty;
 
         private SerialPort _port;
+        private string _received = string.Empty;
         private Socket _socket;
         private ECRType _ecrType;
 
@@ -131,7 +132,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
             {
                 var req = Encoding.ASCII.GetBytes(MakeMessage(paymentData));
                 _socket.Send(req);
-                Task.Factory.StartNew(Listening);
+                Task.Factory.StartNew(Listening).ContinueWith(task => OnPOSResponsed(POSResponse.UnSuccessd(string.Empty, task.Exception.InnerException.Message)), TaskContinuationOptions.OnlyOnFaulted);
             }
 
             else if (ecrType == ECRType.ECR_2)
@@ -158,7 +159,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
                 }
                 req = Encoding.ASCII.GetBytes(MakeMessage(paymentData));
                 _socket.Send(req);
-                Task.Factory.StartNew(Listening);
+                Task.Factory.StartNew(Listening).ContinueWith(task => OnPOSResponsed(POSResponse.UnSuccessd(string.Empty, task.Exception.InnerException.Message)), TaskContinuationOptions.OnlyOnFaulted);
             }
 
             return ActionResult.SuccessResult();
@@ -193,8 +194,8 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
 
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            var recv = _port.ReadExisting();
-            if (recv != string.Empty)
+            var recv = _received += _port.ReadExisting();
+            if (Parse(recv).valid)
             {
                 FireEvent(recv);
                 _port.Close();

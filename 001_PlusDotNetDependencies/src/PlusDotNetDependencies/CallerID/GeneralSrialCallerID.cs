@@ -217,17 +217,17 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
         {
             try
             {
+                if (serialPort != null && serialPort.IsOpen)
+                {
+                    serialPort.Close();
+                }
+
                 serialPort = new SerialPort(portNumber, 115200, Parity.None)
                 {
                     StopBits = StopBits.One
                 };
 
                 serialPort.DataReceived += SerialPort_DataReceived;
-
-                if (serialPort.IsOpen)
-                {
-                    serialPort.Close();
-                }
 
                 serialPort.Open();
 

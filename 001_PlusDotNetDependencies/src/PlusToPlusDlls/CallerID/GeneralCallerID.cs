@@ -79,8 +79,17 @@ namespace PlusDotNetDependencies.CallerID
             foreach (KeyValuePair<string, ICallerID> callerID in _callerIDs)
             {
                 callerID.Value.Disconnect();
+                callerID.Value.Answered -= OnCallerID_Answered;
+                callerID.Value.DeviceStateChanged -= OnCallerID_DeviceStateChanged;
+                callerID.Value.DigitDialed -= OnCallerID_DigitDialed;
+                callerID.Value.HangUped -= OnCallerID_HangUped;
+                callerID.Value.MissedCall -= OnCallerID_MissedCall;
+                callerID.Value.NumberDisplaied -= OnCallerID_NumberDisplaied;
+                callerID.Value.PickUped -= OnCallerID_PickUped;
+                callerID.Value.Ringed -= OnCallerID_Ringed;
             }
             _callerIDs.Clear();
+            _keyMapper.Clear();
             GC.Collect();
         }
 

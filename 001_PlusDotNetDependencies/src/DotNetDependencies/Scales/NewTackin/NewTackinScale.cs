@@ -33,10 +33,10 @@ namespace PlusDotNetDependencies.Scales.NewTackin
             var data = _port.ReadExisting();
             var split = data.Split("\n\r".ToCharArray());
             var last = split.Any() ? split[split.Length - 1] : data;
-            if (!string.IsNullOrWhiteSpace(last) && last.StartsWith("wn"))
+            if (!string.IsNullOrWhiteSpace(last) && last.StartsWith("wn") && last.Length >= 5)
             {
                 double weight;
-                double.TryParse(last.Substring(2, last.Length - 5), NumberStyles.Any, CultureInfo.InvariantCulture, out weight);
+                if (!double.TryParse(last.Substring(2, last.Length - 5), NumberStyles.Any, CultureInfo.InvariantCulture, out weight)) return;
                 if (_currentWeight == weight) return;
                 _currentWeight = weight;
 

@@ -8,7 +8,7 @@ namespace PlusDotNetDependencies.VBHelper.Notifications
 {
     public class NotificationService
     {
-        private const string _ixvozaNotificatoinUrl = "http://portal.vendor.example:8003/api/Notification/GetByPlaceOfNotificationKey";
+        private const string _ixvozaNotificatoinUrl = "https://portal.vendor.example:8003/api/Notification/GetByPlaceOfNotificationKey";
         private const string _notificationFolderName = "NotificationImages";
         private const string _notificationUserName = "YOUR_USER_NAME";
         private const string _notificationPassword = "YOUR_PASSWORD";

@@ -33,15 +33,7 @@ namespace PlusDotNetDependencies.VBHelper.TaxService
 
             HttpWebResponse response;
             //send request with https protocol
-            try
-            {
-                response = SendRequest(actionName, json, UrlProtocol.https);
-            }
-            //if we cant send request with https protocol, send with http protocol
-            catch (WebException ex)
-            {
-                response = SendRequest(actionName, json, UrlProtocol.http);
-            }
+            response = SendRequest(actionName, json, UrlProtocol.https);
 
             string result = string.Empty;
             using (StreamReader rdr = new StreamReader(response.GetResponseStream()))

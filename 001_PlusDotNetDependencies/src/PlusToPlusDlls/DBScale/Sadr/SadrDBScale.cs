@@ -32,7 +32,7 @@ namespace PlusDotNetDependencies.DBScale.Sadr
 
         public void DeletePatrs(IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
         {
-            InsertPart(parts, true, dBScaleConnection);
+            UpdateParts(parts, true, dBScaleConnection);
         }
 
         public ActionResultOfSalesInvoice GetSalesInvoice(string totalBarcode, DBScaleConnectionInfo dBScaleConnection)
