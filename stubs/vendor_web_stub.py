@@ -88,12 +88,7 @@ class Handler(BaseHTTPRequestHandler):
     def do_CONNECT(self):
         self.send_response(200)
         self.end_headers()
-        self.wfile.flush()
-        try:
-            self.connection = TLS.wrap_socket(self.connection, server_side=True)
-        except (ssl.SSLError, OSError):  # the client did not trust the certificate
-            self.close_connection = True
-            return
+        self.connection = TLS.wrap_socket(self.connection, server_side=True)
         self.rfile = self.connection.makefile("rb")
         self.wfile = self.connection.makefile("wb")
 
