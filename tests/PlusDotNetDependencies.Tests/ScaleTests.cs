@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -255,7 +257,10 @@ namespace PlusDotNetDependencies.Tests
         {
             var manager = new LandaroScaleManager(Path.Combine(Path.GetTempPath(), "no-such-port"));
             Assert.Equal(Scale.ScaleStatus.ConnectionFailed, manager.CurrentScale.Status);
+            var changes = new List<string>();
+            manager.CurrentScale.PropertyChanged += (sender, e) => changes.Add(e.PropertyName);
             manager.CurrentScale.Weight = 1.25;
+            Assert.Equal(new[] { "Status", "Weight" }, changes); // a reading brings the scale back Online
             manager.ApplyTare();
             Assert.Equal(1.25, manager.CurrentScale.Tare);
             manager.CurrentScale.Weight = 1.0;
@@ -265,11 +270,37 @@ namespace PlusDotNetDependencies.Tests
             manager.CurrentScale.Weight = 2.0;
             Assert.True(manager.CurrentScale.CanAddItem); // a heavier reading, past the precision
             Assert.Equal(0.75, manager.CurrentScale.DisplayWeight);
-            var changes = new BlockingCollection<string>();
-            manager.CurrentScale.PropertyChanged += (sender, e) => changes.Add(e.PropertyName);
+            changes.Clear();
             manager.ClearTare();
             Assert.Equal(0, manager.CurrentScale.Tare);
             Assert.Equal("Weight", changes.Single());
+        }
+
+        [Fact]
+        public void StabilityReadWhileReadingsArriveMeetsNoHalfWrittenSamples()
+        {
+            var scale = new Scale(6, 15, 0.005, 30, 0.01);
+            var readings = new Thread(() => { for (var i = 0; i < 200000; i++) scale.Weight = i % 2; });
+            readings.Start();
+            while (readings.IsAlive)
+            {
+                Assert.False(scale.WeightIsStable);
+            }
+        }
+
+        [Fact]
+        public void ModBusWeightReadsTheSameUnderThePersianCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fa-IR");
+            try
+            {
+                Assert.Equal(1250.5, new ModBusMessage(Frame(Functions.GetWeight, "1250.5,83000")).Weight);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

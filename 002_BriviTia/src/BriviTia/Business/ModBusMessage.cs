@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace BriviTia.Business
 {
@@ -189,7 +190,7 @@ namespace BriviTia.Business
 				{
 					','
 				}, StringSplitOptions.RemoveEmptyEntries);
-				if (double.TryParse(array[0], out num) && int.TryParse(array[1], out num2))
+				if (double.TryParse(array[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out num) && int.TryParse(array[1], out num2))
 				{
 					this.Weight = num;
 					this.RealData = num2;

@@ -42,7 +42,7 @@ namespace BriviTia.Business
 			set
 			{
 				this.weight = value;
-				this.scaleStatus = Scale.ScaleStatus.Online;
+				this.Status = Scale.ScaleStatus.Online;
 				this.LastResponseReceiveTime = DateTime.Now;
 				if (this.weight - this.Tare < 0.0)
 				{
@@ -53,10 +53,13 @@ namespace BriviTia.Business
 					this.CanAddItem = true;
 				}
 				this.lastRegisterdWeight = this.weight;
-				this.stabilityQueue.Enqueue(this.weight);
-				if (this.stabilityQueue.Count > this.StabilitySampleCount)
+				lock (this.stabilityQueue)
 				{
-					this.stabilityQueue.Dequeue();
+					this.stabilityQueue.Enqueue(this.weight);
+					if (this.stabilityQueue.Count > this.StabilitySampleCount)
+					{
+						this.stabilityQueue.Dequeue();
+					}
 				}
 				this.OnPropertyChanged(Scale.NotificationProperties.Weight.ToString());
 			}
