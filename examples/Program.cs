@@ -206,7 +206,7 @@ namespace PlusDotNetDependencies.Example
             return 0;
         }
 
-        // Mono never raises SerialPort.DataReceived (STUBS.md): under Mono, raise it as Windows does while bytes
+        // Mono never raises SerialPort.DataReceived: under Mono, raise it as Windows does while bytes
         // wait on the serial port found from owner along a path of fields (none for the classes that have no port).
         private static void PumpSerial(object owner, string fieldPath)
         {

@@ -1,4 +1,4 @@
 using Xunit;
 
-// The jobs share devices, ports and singletons (MT.Instance, the stand-ins' statics): run one test at a time.
+// The tests share devices, ports and singletons (MT.Instance, the stand-ins' statics): run one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

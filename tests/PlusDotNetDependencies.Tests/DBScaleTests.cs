@@ -16,7 +16,7 @@ using Xunit;
 
 namespace PlusDotNetDependencies.Tests
 {
-    // Jobs 6, 7 and 8: the label scales' SQL Server databases, played by stubs/sqlserver_stub.py.
+    // The label scales' SQL Server databases, played by stubs/sqlserver_stub.py.
     // Each test works in a database of its own (the stand-in makes one per name).
     public class DBScaleTests : IClassFixture<SqlServerFixture>
     {
@@ -38,7 +38,7 @@ namespace PlusDotNetDependencies.Tests
             new Part { ID = id, Title = title, Barcode = "62" + id, SalesPrice = price, BuyPrice = price - 1000, IsNumeral = numeral, IsActive = true, Discount = 5 };
 
         [Fact]
-        public void Job6_SadrSendUpdatesKnownPartsAndInsertsNewOnesThenDeleteSetsTheirDeleteFlag()
+        public void SadrSendUpdatesKnownPartsAndInsertsNewOnesThenDeleteSetsTheirDeleteFlag()
         {
             _server.Execute(_info, "INSERT INTO SADR_Item (PluNo, PluName, UnitPrice, DeleteFlag) VALUES (1, 'old', 10, 0)");
 
@@ -52,7 +52,7 @@ namespace PlusDotNetDependencies.Tests
         }
 
         [Fact]
-        public void Job6_MahakSendStoresEachPartForTheHostOfItsIpOrSerialPort()
+        public void MahakSendStoresEachPartForTheHostOfItsIpOrSerialPort()
         {
             Assert.True(_scale.SendPatrs(ScaleType.Mahak, new[] { Part(7, "Cheese", 48000, false), Part(8, "Egg", 2500, true) }, _info).IsSuccess);
             _info.ConnectionMethod = ScaleConnectionMethod.Serial;
@@ -64,7 +64,7 @@ namespace PlusDotNetDependencies.Tests
         }
 
         [Fact]
-        public void Job7_SalesInvoiceIsReadWithItsItemsFromSadrAndMahak()
+        public void SalesInvoiceIsReadWithItsItemsFromSadrAndMahak()
         {
             _server.Execute(_info, "INSERT INTO SADR_Item (PluNo, IndexBarcode, PluUnit) VALUES (1, '621', 1), (2, '622', 2)");
             _server.Execute(_info, "INSERT INTO SADR_Total VALUES (40, 'S-0001', 17, '2024-03-05 10:20:30')");
@@ -88,7 +88,7 @@ namespace PlusDotNetDependencies.Tests
             string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4:0.##}", item.OrderNo, item.Barcode, item.PartID, item.Amount, item.UnitPrice);
 
         [Fact]
-        public void Job8_MahakDBScaleRaisesWeightChangedFromSpGetActionsAndGetWeightReadsIt()
+        public void MahakDBScaleRaisesWeightChangedFromSpGetActionsAndGetWeightReadsIt()
         {
             var weights = new BlockingCollection<double>();
             _server.Execute(_info, "INSERT INTO mAction VALUES (1, 1, 1250), (2, 1, 700)");

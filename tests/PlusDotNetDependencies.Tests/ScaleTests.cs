@@ -15,7 +15,7 @@ using static BriviTia.Business.ModBusMessage;
 
 namespace PlusDotNetDependencies.Tests
 {
-    // Jobs 4 (GeneralScale, each kind) and 5 (BriviTia's LandaroScaleManager). The Takin scale and the NewTackin
+    // GeneralScale with each kind, and BriviTia's LandaroScaleManager. The Takin scale and the NewTackin
     // scale are played on a pty pair; Sadr and Mahak by their stand-ins.
     public class ScaleTests : IDisposable
     {

@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace PlusDotNetDependencies.Tests
 {
-    // The serial harness of STUBS.md: a socat pty pair (the project opens PortName, the test plays the device
+    // The serial harness: a socat pty pair (the project opens PortName, the test plays the device
     // on the other end) and a pump that raises SerialPort.DataReceived, which Mono never raises, while bytes wait.
     // Mono opens the pty only with stubs/ptyshim.so preloaded (LD_PRELOAD, as the README's test command does).
     internal sealed class SerialHarness : IDisposable
