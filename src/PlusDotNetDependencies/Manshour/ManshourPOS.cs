@@ -20,10 +20,10 @@ namespace PlusDotNetDependencies.Manshour
         public event POSResponseHandler POSResponsed;
         public ManshourPOS()
         {
-            MT.Instance.PosResponsed += Instance_PosResponsed;
+            MT.Instance.POSResponsed += Instance_POSResponsed;
         }
 
-        private void Instance_PosResponsed(POSResponse response)
+        private void Instance_POSResponsed(POSResponse response)
         {
             POSResponsed?.Invoke(response);
         }
@@ -132,17 +132,17 @@ namespace PlusDotNetDependencies.Manshour
         private MT()
         {
             _timer = new Timer { Interval = 200 };
-            _timer.Tick += Timer_Elapsed;
+            _timer.Tick += Timer_Tick;
             _timer.Start();
         }
-        public event POSResponseHandler PosResponsed;
+        public event POSResponseHandler POSResponsed;
         public ActionResult ConnectToSerial(POSType posType, int comPortNumber, PaymentData paymentData, int baudRate)
         {
             try
             {
                 var manshourPosType = GetManshourPosType(posType);
-                SendNumberToPosDevice(0, comPortNumber, (int)manshourPosType, paymentData.Merchant, "تاریخ".Replace(':', ' '),
-                    "شماره فاکتور".Replace(':', ' '), "مشتری".Replace(':', ' '), paymentData.Date,
+                SendNumberToPosDevice(0, comPortNumber, (int)manshourPosType, paymentData.Merchant, "تاریخ",
+                    "شماره فاکتور", "مشتری", paymentData.Date,
                     paymentData.TransactionNO, paymentData.Customer, paymentData.Amount, baudRate);
                 return ActionResult.SuccessResult();
             }
@@ -236,29 +236,29 @@ namespace PlusDotNetDependencies.Manshour
         public event RingHandler Ringed;
         public event MissedCallHandler MissedCall;
 
-        private void Timer_Elapsed(object sender, EventArgs e)
+        private void Timer_Tick(object sender, EventArgs e)
         {
             var buffer = new byte[300];
-            var deviceIndex = GetNewAnswer(buffer);
-            if (deviceIndex != 0)
+            var answerCode = GetNewAnswer(buffer);
+            if (answerCode != 0)
             {
                 short dev = 1;
                 short lin = 1;
-                switch (deviceIndex)
+                switch (answerCode)
                 {
                     case 1:
                         GetAnswer(ref dev, ref lin);
                         Answered?.Invoke(new LineInfo(dev.ToString(), lin));
                         break;
                     case 2:
-                        var numberweb = new byte[300];
-                        GetCallerID(ref dev, ref lin, numberweb);
-                        NumberDisplaied?.Invoke(new LineInfo(dev.ToString(), lin), Encoding.Default.GetString(numberweb).Replace("\0", string.Empty));
+                        var callerIDNumber = new byte[300];
+                        GetCallerID(ref dev, ref lin, callerIDNumber);
+                        NumberDisplaied?.Invoke(new LineInfo(dev.ToString(), lin), Encoding.Default.GetString(callerIDNumber).Replace("\0", string.Empty));
                         break;
                     case 3:
-                        short min = -1;
-                        GetHockOn(ref dev, ref lin, ref min);
-                        HangUped?.Invoke(new LineInfo(dev.ToString(), lin), min, string.Empty);
+                        short duration = -1;
+                        GetHockOn(ref dev, ref lin, ref duration);
+                        HangUped?.Invoke(new LineInfo(dev.ToString(), lin), duration, string.Empty);
                         break;
                     case 4:
                         GetHockOff(ref dev, ref lin);
@@ -283,9 +283,9 @@ namespace PlusDotNetDependencies.Manshour
                         MissedCall?.Invoke(new LineInfo(dev.ToString(), lin), ring);
                         break;
                     case 9:
-                        short device = -1;
+                        short serialDevice = -1;
                         short lineCount = -1;
-                        GetDeviceConnect(ref dev, ref device, ref lineCount);
+                        GetDeviceConnect(ref dev, ref serialDevice, ref lineCount);
                         DeviceStateChanged?.Invoke(DeviceState.Connected, dev.ToString(), lineCount);
                         break;
                     case 10:
@@ -314,105 +314,105 @@ namespace PlusDotNetDependencies.Manshour
                         GetTransactionPOS(port, posResponseCode, posSN, posAmount, posCardNumber, posTraceNumber, posRefNumber);
                         var responseCode = Encoding.Default.GetString(posResponseCode).Replace("\0", string.Empty);
 
-                        var statusMesage = "";
+                        var statusMessage = "";
                         if (responseCode.Equals("0"))
                         {
-                            statusMesage = "عملیات پرداخت با موفقیت انجام شد";
+                            statusMessage = "عملیات پرداخت با موفقیت انجام شد";
                         }
                         if (responseCode.Equals("1"))
                         {
-                            statusMesage = "اتمام زمان برای پاسخگویی";
+                            statusMessage = "اتمام زمان برای پاسخگویی";
                         }
                         if (responseCode.Equals("2"))
                         {
-                            statusMesage = "دریافت داده نادرست";
+                            statusMessage = "دریافت داده نادرست";
                         }
                         if (responseCode.Equals("3"))
                         {
-                            statusMesage = "لغو از سمت خریدار";
+                            statusMessage = "لغو از سمت خریدار";
                         }
                         if (responseCode.Equals("4"))
                         {
-                            statusMesage = "عدم اتصال به سرور";
+                            statusMessage = "عدم اتصال به سرور";
                         }
                         if (responseCode.Equals("5"))
                         {
-                            statusMesage = "سیستم مشغول است";
+                            statusMessage = "سیستم مشغول است";
                         }
                         if (responseCode.Equals("6"))
                         {
-                            statusMesage = "تراکنش تکراری";
+                            statusMessage = "تراکنش تکراری";
                         }
                         if (responseCode.Equals("7"))
                         {
-                            statusMesage = "ساعت و تاریخ اشتباه";
+                            statusMessage = "ساعت و تاریخ اشتباه";
                         }
                         if (responseCode.Equals("8"))
                         {
-                            statusMesage = "موجودی کمتر از سفارش است";
+                            statusMessage = "موجودی کمتر از سفارش است";
                         }
                         if (responseCode.Equals("9"))
                         {
-                            statusMesage = "رمز اشتباه";
+                            statusMessage = "رمز اشتباه";
                         }
                         if (responseCode.Equals("10"))
                         {
-                            statusMesage = "تراکنش غیر مجاز";
+                            statusMessage = "تراکنش غیر مجاز";
                         }
                         if (responseCode.Equals("11"))
                         {
-                            statusMesage = "بیش از حد مجاز";
+                            statusMessage = "بیش از حد مجاز";
                         }
                         if (responseCode.Equals("12"))
                         {
-                            statusMesage = "نقض امنیتی";
+                            statusMessage = "نقض امنیتی";
                         }
                         if (responseCode.Equals("13"))
                         {
-                            statusMesage = "اتمام زمان برای پاسخگویی";
+                            statusMessage = "اتمام زمان برای پاسخگویی";
                         }
                         if (responseCode.Equals("14"))
                         {
-                            statusMesage = "بیش از حد مجاز";
+                            statusMessage = "بیش از حد مجاز";
                         }
                         if (responseCode.Equals("15"))
                         {
-                            statusMesage = "کارت غیرفعال";
+                            statusMessage = "کارت غیرفعال";
                         }
                         if (responseCode.Equals("16"))
                         {
-                            statusMesage = "مشکل در صادرکننده پین کد";
+                            statusMessage = "مشکل در صادرکننده پین کد";
                         }
                         if (responseCode.Equals("17"))
                         {
-                            statusMesage = "عملیات متوقف شد";
+                            statusMessage = "عملیات متوقف شد";
                         }
                         if (responseCode.Equals("18"))
                         {
-                            statusMesage = "تراکنش تکراری";
+                            statusMessage = "تراکنش تکراری";
                         }
                         if (responseCode.Equals("19"))
                         {
-                            statusMesage = "عدم اتصال به پوز";
+                            statusMessage = "عدم اتصال به پوز";
                         }
                         if (responseCode.Equals("20"))
                         {
-                            statusMesage = "تنظیمات دستگاه را بررسی نمایید";
+                            statusMessage = "تنظیمات دستگاه را بررسی نمایید";
                         }
                         if (responseCode.Equals("100"))
                         {
-                            statusMesage = "خطای ناشناس";
+                            statusMessage = "خطای ناشناس";
                         }
 
                         if (responseCode.Equals("0"))
                         {
-                            PosResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
+                            POSResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
                                 Encoding.Default.GetString(posCardNumber).Replace("\0", string.Empty), "", "", Encoding.Default.GetString(posRefNumber).Replace("\0", string.Empty), responseCode, "", Encoding.Default.GetString(posTraceNumber).Replace("\0", string.Empty)));
                         }
                         else
                         {
-                            PosResponsed.Invoke(POSResponse.UnSuccessd(responseCode,
-                                statusMesage));
+                            POSResponsed.Invoke(POSResponse.UnSuccessd(responseCode,
+                                statusMessage));
                         }
                         break;
                 }
@@ -423,24 +423,24 @@ namespace PlusDotNetDependencies.Manshour
         {
             try
             {
-                var s = DateTime.Now;
+                var start = DateTime.Now;
                 var isConnected = false;
-                short devicen = 0;
+                short deviceIndex = 0;
                 GetListDevice();
-                while (!isConnected && DateTime.Now < s.AddSeconds(1))
+                while (!isConnected && DateTime.Now < start.AddSeconds(1))
                 {
                     var buffer = new byte[300];
-                    var deviceIndex = GetNewAnswer(buffer);
-                    if (deviceIndex != 0)
+                    var answerCode = GetNewAnswer(buffer);
+                    if (answerCode != 0)
                     {
-                        devicen = 1;
-                        switch (deviceIndex)
+                        deviceIndex = 1;
+                        switch (answerCode)
                         {
                             case 9:
-                                short device = -1;
+                                short serialDevice = -1;
                                 short lineCount = -1;
-                                GetDeviceConnect(ref devicen, ref device, ref lineCount);
-                                DeviceStateChanged?.Invoke(DeviceState.Connected, devicen.ToString(), lineCount);
+                                GetDeviceConnect(ref deviceIndex, ref serialDevice, ref lineCount);
+                                DeviceStateChanged?.Invoke(DeviceState.Connected, deviceIndex.ToString(), lineCount);
                                 isConnected = true;
                                 break;
                         }
@@ -448,7 +448,7 @@ namespace PlusDotNetDependencies.Manshour
                 }
                 if (isConnected)
                 {
-                    return ActionResult.SuccessResult(devicen.ToString());
+                    return ActionResult.SuccessResult(deviceIndex.ToString());
                 }
                 else
                 {

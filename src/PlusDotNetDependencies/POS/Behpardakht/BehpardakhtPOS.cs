@@ -23,7 +23,7 @@ namespace PlusDotNetDependencies.POS.Behpardakht
             }
             try
             {
-                Task.Factory.StartNew(Sendvalue, new TCPPayReq()
+                Task.Factory.StartNew(SendValue, new TCPPayReq()
                 {
                     IpAddress = ipAddress,
                     PaymentData = paymentData,
@@ -39,26 +39,26 @@ namespace PlusDotNetDependencies.POS.Behpardakht
             }
         }
 
-        private void Sendvalue(object payReqObj)
+        private void SendValue(object payReqObj)
         {
             var payReq = (TCPPayReq)payReqObj;
             ServicePointManager.Expect100Continue = false;
-            var recieveData = new byte[10025];
+            var receiveData = new byte[10025];
             _client = new TcpClient(payReq.IpAddress, ushort.Parse(payReq.Port));
-            var client = _client.GetStream();
-            string STX = "{\"ServiceCode\" :\"1";
+            var stream = _client.GetStream();
+            string request = "{\"ServiceCode\" :\"1";
 
             if (payReq.PaymentData.Amount.ToString().Length > 0)
-                STX += "\",\"Amount\":\"" + payReq.PaymentData.Amount;
+                request += "\",\"Amount\":\"" + payReq.PaymentData.Amount;
 
-            STX += "\"}";
-            var sentData = Encoding.ASCII.GetBytes(STX);
+            request += "\"}";
+            var sentData = Encoding.ASCII.GetBytes(request);
 
-            client.Write(sentData, 0, sentData.Length);
-            client.Read(recieveData, 0, recieveData.Length);
+            stream.Write(sentData, 0, sentData.Length);
+            stream.Read(receiveData, 0, receiveData.Length);
 
             _client.Close();
-            var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(recieveData));
+            var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(receiveData));
 
             OnPOSResponsed(ParseJson(values));
         }

@@ -109,7 +109,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
         private ActionResult ConnectToLAN(ECRType ecrType, string ipAddress, string port, PaymentData paymentData)
         {
 
-            CloseSockettIfNot();
+            CloseSocketIfNot();
 
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -179,7 +179,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
             FireEvent(response);
         }
 
-        private void CloseSockettIfNot()
+        private void CloseSocketIfNot()
         {
             try
             {
@@ -212,16 +212,16 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
 
         }
 
-        private void FireEvent(string responsString)
+        private void FireEvent(string responseString)
         {
             var converter = new PersianDateConverter();
-            var res = Parse(responsString);
+            var res = Parse(responseString);
             POSResponse response;
             if (res.responseCode == 0 && res.responseType == Responsetype.Switch)
             {
                 var date = converter.GetPersianDateStringCombined(res.Time.Substring(0, 4) + "/" + res.Time.Substring(4, 2) + "/" + res.Time.Substring(6, 2), "yyyy/MM/dd");
                 var time = res.Time.Substring(8, 2) + ":" + res.Time.Substring(10, 2);
-                response = POSResponse.Successd(string.Empty, res.pan, date + " " + time, string.Empty, res.RNN,
+                response = POSResponse.Successd(string.Empty, res.pan, date + " " + time, string.Empty, res.RRN,
                     res.responseCode.ToString(), res.TerminalId, res.STAN);
 
             }
@@ -242,7 +242,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
         {
             public bool valid;
             public string TerminalId;
-            public string RNN;
+            public string RRN;
             public string STAN;
             public string BatchNumber;
             public string pan;
@@ -268,7 +268,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
                 index += size;
                 size = UInt16.Parse(responseString.Substring(index, 2));
                 index += 2;
-                res.RNN = responseString.Substring(index, size);
+                res.RRN = responseString.Substring(index, size);
                 index += size;
                 size = UInt16.Parse(responseString.Substring(index, 2));
                 index += 2;

@@ -55,7 +55,7 @@ namespace PlusDotNetDependencies.POS.Fanava
             var req =(FanavaReq) payObject;
            var res= Commander.POSManager.Instance.PurchaseById(req.PaymentData.Amount.ToString(),"",Protocol.Enums.CodePages.ISIRI3342,Protocol.Enums.PrintTypes.None);
 
-            OnPOSResponsed(PosLanResponse(res, req.PaymentData.Amount.ToString()));
+            OnPOSResponsed(ToPOSResponse(res, req.PaymentData.Amount.ToString()));
 
         }
 
@@ -64,11 +64,11 @@ namespace PlusDotNetDependencies.POS.Fanava
             var req = (FanavaReq)payObject;
             var res = Commander.POSManager.Instance.Purchase(req.PaymentData.Amount.ToString(), "", Protocol.Enums.CodePages.ISIRI3342, Protocol.Enums.PrintTypes.None,false);
 
-            OnPOSResponsed(PosLanResponse(res, req.PaymentData.Amount.ToString()));
+            OnPOSResponsed(ToPOSResponse(res, req.PaymentData.Amount.ToString()));
 
         }
 
-        private POSResponse PosLanResponse(Commander.Bean.ResponseBean res,string amount)
+        private POSResponse ToPOSResponse(Commander.Bean.ResponseBean res,string amount)
         {
             if (res.Success && res.TransactionInfo.J_ResponseCode== "00")
             {

@@ -48,7 +48,7 @@ namespace PlusDotNetDependencies.POS.IranKish
         {
             try
             {
-                _pcPos = new PCPos(int.Parse("17000"));
+                _pcPos = new PCPos(17000);
 
                 _pcPos.ListenPos(this);
                 _pcPos.InitSerial(com, 115200);

@@ -14,18 +14,18 @@ namespace PlusDotNetDependencies.POS.IranKish
 {
     class IranKishPOS : POSBase
     {
-        private SerialIngenico _driver = null;
+        private SerialIngenico _serialDriver = null;
         private TcpIngenico _tcpDriver = null;
 
         public IranKishPOS()
         {
-            _driver = new SerialIngenico();
+            _serialDriver = new SerialIngenico();
             _tcpDriver = new TcpIngenico();
-            _driver.ResponseReceived += _driver_ResponseReceived;
-            _tcpDriver.ResponseReceived += _driver_ResponseReceived;
+            _serialDriver.ResponseReceived += Driver_ResponseReceived;
+            _tcpDriver.ResponseReceived += Driver_ResponseReceived;
         }
 
-        private void _driver_ResponseReceived(object sender, ResponseReceivedEventArgs e)
+        private void Driver_ResponseReceived(object sender, ResponseReceivedEventArgs e)
         {
 
             var serializer = new XmlSerializer(typeof(Response));
@@ -69,15 +69,14 @@ namespace PlusDotNetDependencies.POS.IranKish
         }
         public override void ClosePort()
         {
-            _driver.ResetService();
+            _serialDriver.ResetService();
             _tcpDriver.ResetService();
-            _driver.TerminateService();
+            _serialDriver.TerminateService();
             _tcpDriver.TerminateService();
         }
 
         protected override ActionResult ConnectToLAN(string ipAddress, string port, PaymentData paymentData, DeviceInfo deviceInfo)
         {
-            string message;
             try
             {
                 _tcpDriver.InitiateService(deviceInfo.Serial, deviceInfo.AcceptorCode, deviceInfo.TerminalNumber, ipAddress, int.Parse(port), 200);
@@ -86,25 +85,22 @@ namespace PlusDotNetDependencies.POS.IranKish
             }
             catch (Exception ex)
             {
-                message = ex.Message;
+                return ActionResult.UnSuccessResult(ex.Message);
             }
-            return ActionResult.UnSuccessResult(message);
         }
 
         protected override ActionResult ConnectToSerial(string com, PaymentData paymentData, DeviceInfo deviceInfo)
         {
-            string message;
             try
             {
-                _driver.InitiateService(deviceInfo.Serial, deviceInfo.AcceptorCode, deviceInfo.TerminalNumber, com, 115200, 8, SerialPortStopBit.One, SerialPortParity.None, 200);
-                _driver.BeginSale(paymentData.Amount.ToString());
+                _serialDriver.InitiateService(deviceInfo.Serial, deviceInfo.AcceptorCode, deviceInfo.TerminalNumber, com, 115200, 8, SerialPortStopBit.One, SerialPortParity.None, 200);
+                _serialDriver.BeginSale(paymentData.Amount.ToString());
                 return ActionResult.SuccessResult();
             }
             catch (Exception ex)
             {
-                message = ex.Message;
+                return ActionResult.UnSuccessResult(ex.Message);
             }
-            return ActionResult.UnSuccessResult(message);
         }
     }
     public class Response

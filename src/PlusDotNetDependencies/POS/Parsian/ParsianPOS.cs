@@ -58,10 +58,10 @@ namespace PlusDotNetDependencies.POS.Parsian
             
         }
 
-        public string GetErrorMessage(int pNo)
+        public string GetErrorMessage(int responseCode)
         {
             string message = string.Empty;
-            switch (pNo)
+            switch (responseCode)
             {
                 case 12:
                     message = "تراکنش نامعتبر است";
@@ -114,10 +114,10 @@ namespace PlusDotNetDependencies.POS.Parsian
             _pcpos.KeyValue = string.Empty;
         }
 
-        private void ResponseReady(string raw_response)
+        private void ResponseReady(string rawResponse)
         {
-            raw_response = raw_response.Replace('\0', ' ').Trim();
-            if (string.IsNullOrWhiteSpace(raw_response))
+            rawResponse = rawResponse.Replace('\0', ' ').Trim();
+            if (string.IsNullOrWhiteSpace(rawResponse))
                 return;
 
             if (_pcpos == null)

@@ -37,7 +37,7 @@ namespace PlusDotNetDependencies.POS.Saderat
                 req.amount = paymentData.Amount.ToString();
                 transaction.request = req;
 
-                if ((transaction.SendMessage(0) != 0))
+                if (transaction.SendMessage(0) != 0)
                 {
                     return ActionResult.UnSuccessResult("خطا در ارسال");
                 }
@@ -54,8 +54,8 @@ namespace PlusDotNetDependencies.POS.Saderat
 
         private void Listening()
         {
-            var int32 = transaction.ReceiveMessage(0);
-            if (int32 == 0)
+            var result = transaction.ReceiveMessage(0);
+            if (result == 0)
             {
                 var rs = transaction.response;
                 var responseCode = rs.AppResponseCode == "00" ? rs.SwitchResponseCode : rs.AppResponseCode;
@@ -70,11 +70,11 @@ namespace PlusDotNetDependencies.POS.Saderat
                     OnPOSResponsed(POSResponse.UnSuccessd(responseCode, GetResponseMessage(responseCode)));
                 }
             }
-            else if (int32 == -1)
+            else if (result == -1)
             {
                 OnPOSResponsed(POSResponse.UnSuccessd("-1", "Message Parse Error"));
             }
-            else if (int32 == -5)
+            else if (result == -5)
             {
                 OnPOSResponsed(POSResponse.UnSuccessd("-5", "خطای Time Out"));
             }
