@@ -7,8 +7,8 @@ namespace PlusDotNetDependencies.DBScale
     {
         public static string FullTrim(this string input)
         {
-            List<char> myInput = input.ToArray().ToList();
-            myInput.RemoveAll(x => (int)x == 8207);
+            List<char> myInput = input.ToList();
+            myInput.RemoveAll(x => x == 8207);
             return new string(myInput.ToArray());
         }
     }

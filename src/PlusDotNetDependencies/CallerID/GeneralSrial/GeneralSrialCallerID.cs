@@ -150,7 +150,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
 
             if (hangUpRegEx.IsMatch(response))
             {
-                var duration = GetContentBetwen(response, "T", "@");
+                var duration = GetContentBetween(response, "T", "@");
 
                 HangUped?.Invoke(currentLineInfo, int.Parse(duration), string.Empty);
             }
@@ -160,19 +160,19 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
 
             if (dialDigitRegExp.IsMatch(response))
             {
-                var digit = GetContentBetwen(response, "D", "@");
+                var digit = GetContentBetween(response, "D", "@");
 
                 DigitDialed?.Invoke(currentLineInfo, int.Parse(digit));
             }
 
             //Dial
-            Regex DialRegEx = new Regex(DialPattern);
+            Regex dialRegEx = new Regex(DialPattern);
 
-            if (DialRegEx.IsMatch(response))
+            if (dialRegEx.IsMatch(response))
             {
-                var duration = GetContentBetwen(response, "T", "@");
+                var duration = GetContentBetween(response, "T", "@");
 
-                var dialedNumber = GetContentBetwen(response, ":", " T");
+                var dialedNumber = GetContentBetween(response, ":", " T");
 
                 HangUped?.Invoke(currentLineInfo, int.Parse(duration), dialedNumber);
             }
@@ -185,7 +185,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
                 currentLine.Queue.Enqueue(LineAction.Ring);
                 currentLine.LastRingTime = DateTime.Now;
 
-                var count = GetContentBetwen(response, "R", "@");
+                var count = GetContentBetween(response, "R", "@");
 
                 currentLine.LastRingCount = int.Parse(count);
 
@@ -199,18 +199,17 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
             {
                 currentLine.Queue.Enqueue(LineAction.DisplayNumber);
 
-                var number = GetContentBetwen(response, "C", "@");
+                var number = GetContentBetween(response, "C", "@");
 
                 NumberDisplaied?.Invoke(currentLineInfo, number);
             }
         }
 
-        private static string GetContentBetwen(string response, string start, string end)
+        private static string GetContentBetween(string response, string start, string end)
         {
-            var indexTstart = response.IndexOf(start) + 1;
-            var indexTEnd = response.IndexOf(end);
-            var res = response.Substring(indexTstart, indexTEnd - indexTstart);
-            return res;
+            var startIndex = response.IndexOf(start) + 1;
+            var endIndex = response.IndexOf(end);
+            return response.Substring(startIndex, endIndex - startIndex);
         }
 
         public ActionResult Connect(string portNumber)

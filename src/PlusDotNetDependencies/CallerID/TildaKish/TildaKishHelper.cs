@@ -9,46 +9,46 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 {
     internal class TildaKishHelper
     {
-        internal static void ProcessCallLog(string deviceID, CalllogDetail callogdetail, AnswereHandler answered, PickUpHandler pickUped, HangUpHandler hangUped, DigitDialHandler digitDialed, DisplayNumberHandler numberDisplaied, RingHandler ringed, MissedCallHandler missedCall)
+        internal static void ProcessCallLog(string deviceID, CalllogDetail callLogDetail, AnswereHandler answered, PickUpHandler pickUped, HangUpHandler hangUped, DigitDialHandler digitDialed, DisplayNumberHandler numberDisplaied, RingHandler ringed, MissedCallHandler missedCall)
         {
-            var lineInfo = new LineInfo(deviceID, callogdetail.LineNumber);
+            var lineInfo = new LineInfo(deviceID, callLogDetail.LineNumber);
 
-            var str = callogdetail.sUpdateFileds;
+            var updatedFields = callLogDetail.sUpdateFileds;
 
-            if (callogdetail.Status == "Missed Call")
+            if (callLogDetail.Status == "Missed Call")
             {
-                missedCall?.Invoke(lineInfo, int.Parse(callogdetail.Rings));
+                missedCall?.Invoke(lineInfo, int.Parse(callLogDetail.Rings));
             }
 
 
-            if (str.StartsWith("Hookoff") && str.Contains("NewCall"))
+            if (updatedFields.StartsWith("Hookoff") && updatedFields.Contains("NewCall"))
             {
                 pickUped?.Invoke(lineInfo);
             }
 
-            if (str.StartsWith("Hookon"))
+            if (updatedFields.StartsWith("Hookon"))
             {
-                hangUped?.Invoke(lineInfo, callogdetail.Duration, callogdetail.DialNumber);
+                hangUped?.Invoke(lineInfo, callLogDetail.Duration, callLogDetail.DialNumber);
             }
 
-            if (str.StartsWith("Rings"))
+            if (updatedFields.StartsWith("Rings"))
             {
-                ringed?.Invoke(lineInfo, int.Parse(callogdetail.Rings));
+                ringed?.Invoke(lineInfo, int.Parse(callLogDetail.Rings));
             }
 
-            if (str.StartsWith("Number-"))
+            if (updatedFields.StartsWith("Number-"))
             {
-                numberDisplaied?.Invoke(lineInfo, callogdetail.Number);
+                numberDisplaied?.Invoke(lineInfo, callLogDetail.Number);
             }
 
-            if (str.StartsWith("Hookoff") && !str.Contains("NewCall"))
+            if (updatedFields.StartsWith("Hookoff") && !updatedFields.Contains("NewCall"))
             {
                 answered?.Invoke(lineInfo);
             }
 
-            if (str.Contains("DigitDialNumber"))
+            if (updatedFields.Contains("DigitDialNumber"))
             {
-                var digit = short.Parse(callogdetail.DigitDialNumber.Substring(callogdetail.DigitDialNumber.Length - 1, 1));
+                var digit = short.Parse(callLogDetail.DigitDialNumber.Substring(callLogDetail.DigitDialNumber.Length - 1, 1));
 
                 digitDialed?.Invoke(lineInfo, digit);
             }

@@ -21,9 +21,9 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
         }
 
 
-        private void ReciveData(TildaCIDHID.Public.CalllogDetail callogdetail, object mysender)
+        private void ReceiveData(TildaCIDHID.Public.CalllogDetail callLogDetail, object mysender)
         {
-            TildaKishHelper.ProcessCallLog(_callerID.DeviceName, callogdetail, Answered, PickUped, HangUped, DigitDialed, NumberDisplaied, Ringed, MissedCall);
+            TildaKishHelper.ProcessCallLog(_callerID.DeviceName, callLogDetail, Answered, PickUped, HangUped, DigitDialed, NumberDisplaied, Ringed, MissedCall);
         }
 
         private void standby(int trynumber, object mysender)
@@ -58,11 +58,11 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 
                 _callerID = new TildaCIDHID.Record.TildaRecordAllLines();
 
-                _callerID.AllRecDataReceive += ReciveData;
+                _callerID.AllRecDataReceive += ReceiveData;
                 _callerID.AllRecConnect += connect;
                 _callerID.AllRecDisConnect += disconnect;
                 _callerID.AllRecStandby += standby;
-                _callerID.AllRecData += MyRecorder_AllRecData;
+                _callerID.AllRecData += CallerID_AllRecData;
 
                 if (_callerID.AutoConnect())
                 {
@@ -77,7 +77,7 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
             }
         }
 
-        private void MyRecorder_AllRecData(string Datastr, object mysender)
+        private void CallerID_AllRecData(string Datastr, object mysender)
         {
             if (Datastr == "#Start EEE")
             {

@@ -19,11 +19,11 @@ namespace PlusDotNetDependencies.DBScale.Mahak
         #region Methods
         public MahakDBScale()
         {
-            Timer = new System.Timers.Timer();
-            Timer.Interval = 500;
-            Timer.Elapsed += Timer_Tick;
-            Timer.Start();
-            Timer.AutoReset = false;
+            _timer = new System.Timers.Timer();
+            _timer.Interval = 500;
+            _timer.Elapsed += Timer_Elapsed;
+            _timer.Start();
+            _timer.AutoReset = false;
         }
 
         public void ResetEventHandler()
@@ -31,7 +31,7 @@ namespace PlusDotNetDependencies.DBScale.Mahak
             _lastWeight = 0;
         }
 
-        private void Timer_Tick(object sender, EventArgs e)
+        private void Timer_Elapsed(object sender, EventArgs e)
         {
             if (_dBScaleConnection is null)
                 return;
@@ -215,7 +215,7 @@ namespace PlusDotNetDependencies.DBScale.Mahak
 
         public double GetWeight(DBScaleConnectionInfo dBScaleConnection)
         {
-            Timer.Stop();
+            _timer.Stop();
             lock (lockObj)
             {
                 using (SqlConnection cnn = new SqlConnection(GenerateConnection(dBScaleConnection)))
@@ -228,8 +228,7 @@ namespace PlusDotNetDependencies.DBScale.Mahak
                     try
                     {
                         cnn.Open();
-                        double value = double.Parse(Convert.ToString(cmd.ExecuteScalar())) / 1000;
-                        return value;
+                        return double.Parse(Convert.ToString(cmd.ExecuteScalar())) / 1000;
                     }
                     catch (Exception ex)
                     {
@@ -238,26 +237,26 @@ namespace PlusDotNetDependencies.DBScale.Mahak
                     finally
                     {
                         cnn.Close();
-                        Timer.Start();
+                        _timer.Start();
                     }
                 }
             }
         }
-        private System.Timers.Timer Timer;
+        private System.Timers.Timer _timer;
         private DBScaleConnectionInfo _dBScaleConnection;
         private object lockObj = new object();
         public void Connect(DBScaleConnectionInfo dBScaleConnection)
         {
             _dBScaleConnection = dBScaleConnection;
-            Timer = new System.Timers.Timer();
-            Timer.Interval = 500;
-            Timer.Elapsed += Timer_Tick;
-            Timer.Start();
+            _timer = new System.Timers.Timer();
+            _timer.Interval = 500;
+            _timer.Elapsed += Timer_Elapsed;
+            _timer.Start();
         }
         public void Dispose()
         {
-            Timer.Stop();
-            Timer.Dispose();
+            _timer.Stop();
+            _timer.Dispose();
         }
     }
 

@@ -108,11 +108,7 @@ namespace PlusDotNetDependencies.Scales.Mahak
                     {
                         try
                         {
-                            string response = null;
-
-                            response = GetResponse(scaleID);
-
-                            GetWeightFromResponse(response);
+                            GetWeightFromResponse(GetResponse(scaleID));
                         }
                         catch (Exception threadExp)
                         {
@@ -176,7 +172,7 @@ namespace PlusDotNetDependencies.Scales.Mahak
         private IPAddress GetCurrentSystemIP()
         {
             var host = Dns.GetHostEntry(Dns.GetHostName());
-            return host.AddressList.Where(x => x.AddressFamily == AddressFamily.InterNetwork).ToArray().Last();
+            return host.AddressList.Where(x => x.AddressFamily == AddressFamily.InterNetwork).Last();
         }
 
         public void Dispose()
