@@ -19,13 +19,13 @@ namespace PlusDotNetDependencies.SecondDisplay
 
         public void SendItem(int id, string name, int count, string price)
         {
-            var sendMessage = $"ID_{id.ToString()}--nm_{name}--cn_{count.ToString()}--pr_{price}";
+            var sendMessage = $"ID_{id}--nm_{name}--cn_{count}--pr_{price}";
             SendToServer(_ip, sendMessage);
         }
 
         public void End(string totalsum, int service, int tax)
         {
-            var sendMessage = $"end--{totalsum}--{service.ToString()}--{tax.ToString()}";
+            var sendMessage = $"end--{totalsum}--{service}--{tax}";
             SendToServer(_ip, sendMessage);
         }
 
@@ -45,8 +45,7 @@ namespace PlusDotNetDependencies.SecondDisplay
 
         public void StartNewInvoice()
         {
-            var sendMessage = "start";
-            SendToServer(_ip, sendMessage);
+            SendToServer(_ip, "start");
         }
 
         private void RunThreadIp()

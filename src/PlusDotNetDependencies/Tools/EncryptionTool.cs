@@ -13,15 +13,14 @@ namespace PlusDotNetDependencies.Tools
     public class EncryptionTool: IEncryptionTool
     {
         private readonly string SaltKey = "SALT_PLACEHOLDER";
-        private readonly string VIKey = "IV_PLACEHOLDER16";
+        private readonly string IVKey = "IV_PLACEHOLDER16";
 
         [DispId(1)]
         public string EncryptString(string plainText, string key)
         {
             string newKey = new string(key.Reverse().ToArray());
             var desEncryptedText = DESEncrypt(plainText, newKey);
-            var aesEncryptedText = AESEncrypt(desEncryptedText, newKey);
-            return aesEncryptedText;
+            return AESEncrypt(desEncryptedText, newKey);
         }
 
         [DispId(2)]
@@ -29,8 +28,7 @@ namespace PlusDotNetDependencies.Tools
         {
             string newKey = new string(key.Reverse().ToArray());
             var aesDecryptedText = AESDecrypt(encryptedText, newKey);
-            var desDecryptedText = DESDecrypt(aesDecryptedText, newKey);
-            return desDecryptedText;
+            return DESDecrypt(aesDecryptedText, newKey);
         }
 
         private string AESEncrypt(string plainText, string newKey)
@@ -38,7 +36,7 @@ namespace PlusDotNetDependencies.Tools
             var plainBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
             var keyBytes = new Rfc2898DeriveBytes(newKey, System.Text.Encoding.ASCII.GetBytes(SaltKey)).GetBytes(256 / 8);
             var symmetricKey = new RijndaelManaged() { Mode = CipherMode.CBC, Padding = PaddingMode.Zeros };
-            var encryptor = symmetricKey.CreateEncryptor(keyBytes, System.Text.Encoding.ASCII.GetBytes(VIKey));
+            var encryptor = symmetricKey.CreateEncryptor(keyBytes, System.Text.Encoding.ASCII.GetBytes(IVKey));
 
             byte[] cipherTextBytes;
 
@@ -61,7 +59,7 @@ namespace PlusDotNetDependencies.Tools
             var cipherTextBytes = Convert.FromBase64String(encryptedText);
             var keyBytes = new Rfc2898DeriveBytes(newKey, System.Text.Encoding.ASCII.GetBytes(SaltKey)).GetBytes(256 / 8);
             var symmetricKey = new RijndaelManaged() { Mode = CipherMode.CBC, Padding = PaddingMode.None };
-            var decryptor = symmetricKey.CreateDecryptor(keyBytes, System.Text.Encoding.ASCII.GetBytes(VIKey));
+            var decryptor = symmetricKey.CreateDecryptor(keyBytes, System.Text.Encoding.ASCII.GetBytes(IVKey));
             var memoryStream = new MemoryStream(cipherTextBytes);
             var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read);
             var plainTextBytes = new byte[cipherTextBytes.Length];

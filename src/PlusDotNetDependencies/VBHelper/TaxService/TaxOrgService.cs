@@ -31,30 +31,25 @@ namespace PlusDotNetDependencies.VBHelper.TaxService
         private string CallWebService(TaxServiceActionName actionName, string json)
         {
 
-            HttpWebResponse response;
             //send request with https protocol
-            response = SendRequest(actionName, json, UrlProtocol.https);
+            HttpWebResponse response = SendRequest(actionName, json, UrlProtocol.https);
 
-            string result = string.Empty;
             using (StreamReader rdr = new StreamReader(response.GetResponseStream()))
             {
-                result = rdr.ReadToEnd();
+                return rdr.ReadToEnd();
             }
-
-            return result;
         }
 
         private HttpWebResponse SendRequest(TaxServiceActionName actionName, string json, UrlProtocol protocol)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(protocol.ToString() + "://" + baseUrl + actionName.ToString());
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(protocol + "://" + baseUrl + actionName);
             request.ContentType = "application/json";
             request.Method = "POST";
             using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
             {
                 sw.Write(json);
             }
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            return response;
+            return (HttpWebResponse)request.GetResponse();
         }
     }
 }
