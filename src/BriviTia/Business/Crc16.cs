@@ -7,7 +7,7 @@ namespace BriviTia.Business
 			ushort result = ushort.MaxValue;
 			foreach (byte b in data)
 			{
-				result = (ushort)((int)(result >> 8) ^ (int)Crc16.Table[(int)((result ^ (ushort)b) & 255)]);
+				result = (ushort)((result >> 8) ^ Crc16.Table[(result ^ b) & 255]);
 			}
 			return result;
 		}

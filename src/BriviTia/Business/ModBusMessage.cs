@@ -28,9 +28,9 @@ namespace BriviTia.Business
 			}
 		}
 
-		public ModBusMessage(ModBusMessage.Functions currentDunction)
+		public ModBusMessage(ModBusMessage.Functions currentFunction)
 		{
-			this.createOutputMessage(currentDunction);
+			this.CreateOutputMessage(currentFunction);
 		}
 
 		public static bool ZeroRealDataSaved { get; private set; }
@@ -92,9 +92,9 @@ namespace BriviTia.Business
 
 		public byte[] RawMessage { get; private set; }
 
-		private void createOutputMessage(ModBusMessage.Functions function)
+		private void CreateOutputMessage(ModBusMessage.Functions function)
 		{
-			this.Address = 1;
+			this.Address = ModBusMessage.DefaultAddress;
 			this.Function = function;
 			this.Length = 1;
 			this.Data = new byte[1];
@@ -115,7 +115,7 @@ namespace BriviTia.Business
 				return false;
 			}
 			this.Address = rawMessage[0];
-			if (this.Address != 1)
+			if (this.Address != ModBusMessage.DefaultAddress)
 			{
 				this.Status = ModBusMessage.MessageStatus.InvalidAddress;
 				return false;
@@ -133,8 +133,8 @@ namespace BriviTia.Business
 			try
 			{
 				int num = 0;
-				this.Data = new byte[(int)this.Length];
-				for (int i = 3; i < (int)(this.Length + 3); i++)
+				this.Data = new byte[this.Length];
+				for (int i = 3; i < this.Length + 3; i++)
 				{
 					this.Data[num] = rawMessage[i];
 					num++;
@@ -163,9 +163,9 @@ namespace BriviTia.Business
 		{
 			try
 			{
-				ushort num = Crc16.ComputeCrc(this.CRCData);
-				ushort num2 = BitConverter.ToUInt16(this.CRC, 0);
-				return num == num2;
+				ushort computedCrc = Crc16.ComputeCrc(this.CRCData);
+				ushort receivedCrc = BitConverter.ToUInt16(this.CRC, 0);
+				return computedCrc == receivedCrc;
 			}
 			catch (Exception)
 			{
@@ -184,19 +184,19 @@ namespace BriviTia.Business
 			{
 			case ModBusMessage.Functions.GetWeight:
 			{
-				double num = 0.0;
-				int num2 = 0;
-				string[] array = text.Split(new char[]
+				double weight = 0.0;
+				int realData = 0;
+				string[] fields = text.Split(new char[]
 				{
 					','
 				}, StringSplitOptions.RemoveEmptyEntries);
-				if (double.TryParse(array[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out num) && int.TryParse(array[1], out num2))
+				if (double.TryParse(fields[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out weight) && int.TryParse(fields[1], out realData))
 				{
-					this.Weight = num;
-					this.RealData = num2;
-					if (!ModBusMessage.ZeroRealDataSaved && num == 0.0)
+					this.Weight = weight;
+					this.RealData = realData;
+					if (!ModBusMessage.ZeroRealDataSaved && weight == 0.0)
 					{
-						ModBusMessage.ZeroRealData = num2;
+						ModBusMessage.ZeroRealData = realData;
 						ModBusMessage.ZeroRealDataSaved = true;
 					}
 					return true;

@@ -29,7 +29,7 @@ namespace BriviTia.Business
 
 		public bool CanAddItem { get; set; }
 
-		private double lastRegisterdWeight { get; set; }
+		private double lastRegisteredWeight { get; set; }
 
 		public DateTime LastResponseReceiveTime { get; set; }
 
@@ -48,11 +48,11 @@ namespace BriviTia.Business
 				{
 					this.CanAddItem = false;
 				}
-				else if (!this.CanAddItem && Math.Abs(this.lastRegisterdWeight - this.weight) >= this.ScalePrecision)
+				else if (!this.CanAddItem && Math.Abs(this.lastRegisteredWeight - this.weight) >= this.ScalePrecision)
 				{
 					this.CanAddItem = true;
 				}
-				this.lastRegisterdWeight = this.weight;
+				this.lastRegisteredWeight = this.weight;
 				lock (this.stabilityQueue)
 				{
 					this.stabilityQueue.Enqueue(this.weight);
@@ -103,28 +103,28 @@ namespace BriviTia.Business
 		{
 			get
 			{
-				bool flag = true;
+				bool stable = true;
 				lock (this.stabilityQueue)
 				{
 					if (this.stabilityQueue.Count < this.StabilitySampleCount)
 					{
-						flag = false;
+						stable = false;
 					}
 					else if (this.stabilityQueue.Count == this.StabilitySampleCount)
 					{
-						double num = this.stabilityQueue.ElementAtOrDefault(0);
+						double firstSample = this.stabilityQueue.ElementAtOrDefault(0);
 						for (int i = 1; i < this.StabilitySampleCount; i++)
 						{
-							if (num != this.stabilityQueue.ElementAtOrDefault(i))
+							if (firstSample != this.stabilityQueue.ElementAtOrDefault(i))
 							{
-								flag = false;
+								stable = false;
 								break;
 							}
 						}
 					}
 				}
-				this.isStable = flag;
-				return flag;
+				this.isStable = stable;
+				return stable;
 			}
 		}
 
@@ -149,14 +149,14 @@ namespace BriviTia.Business
 			this.SecondaryPrecision = secondaryPrecision;
 		}
 
-		public bool ApplyTare(double manualTarevalue = 0.0)
+		public bool ApplyTare(double manualTareValue = 0.0)
 		{
-			double num = (manualTarevalue == 0.0) ? this.weight : manualTarevalue;
-			if (num != 0.0)
+			double tare = (manualTareValue == 0.0) ? this.weight : manualTareValue;
+			if (tare != 0.0)
 			{
 				if (this.weight == 0.0)
 				{
-					this.Tare = num;
+					this.Tare = tare;
 				}
 				else
 				{
