@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using PlusDotNetDependencies.Tools;
 
 namespace PlusDotNetDependencies.CallerID

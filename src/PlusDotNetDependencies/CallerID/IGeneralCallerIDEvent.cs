@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using PlusDotNetDependencies.Tools;
 
 namespace PlusDotNetDependencies.CallerID
 {

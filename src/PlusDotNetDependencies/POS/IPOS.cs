@@ -1,17 +1,5 @@
 using PlusDotNetDependencies.Tools;
 
-#region Imports
-using PlusDotNetDependencies.CallerID;
-using PlusDotNetDependencies.DBScale;
-using PlusDotNetDependencies.POS.General;
-using PlusDotNetDependencies.Scales;
-using PlusDotNetDependencies.Scales.General;
-using PlusDotNetDependencies.Scales.Sadr;
-using PlusDotNetDependencies.Scales.Takin;
-using PlusDotNetDependencies.SecondDisplay;
-using PlusDotNetDependencies.VBHelper;
-#endregion
-
 namespace PlusDotNetDependencies.POS
 {
     public delegate void POSResponseHandler(POSResponse response);

@@ -1,9 +1,4 @@
-using System;
-using TildaCIDHID.HID;
 using TildaCIDHID.Public;
-
-using System.Windows.Forms;
-using PlusDotNetDependencies.Tools;
 
 namespace PlusDotNetDependencies.CallerID.TildaKish
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
-using System.Timers;
 
 namespace PlusDotNetDependencies.DBScale.Mahak
 {

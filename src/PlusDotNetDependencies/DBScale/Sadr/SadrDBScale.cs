@@ -2,7 +2,6 @@ using PlusDotNetDependencies.DBScale.Mahak;
 using PlusDotNetDependencies.Tools;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using PlusDotNetDependencies.PersianDate;
-using PlusDotNetDependencies.POS.Pasargad;
 using PlusDotNetDependencies.Tools;
 
 namespace PlusDotNetDependencies.POS.EghtesadNovin

@@ -1,4 +1,3 @@
-using PlusDotNetDependencies.POS;
 using PlusDotNetDependencies.Tools;
 using System;
 using System.Threading.Tasks;

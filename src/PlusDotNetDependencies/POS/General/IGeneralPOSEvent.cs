@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using PlusDotNetDependencies.POS.ManshourSimin;
 
 namespace PlusDotNetDependencies.POS.General
 {

@@ -1,9 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO.Ports;
-using System.Net.Sockets;
-using PlusDotNetDependencies.PersianDate;
-using PlusDotNetDependencies.POS.Pasargad;
 using PlusDotNetDependencies.Tools;
 using PosInterface;
 

@@ -1,6 +1,5 @@
 using Kiccc.Ing.PcPos;
 using Kiccc.Ing.PcPos.Serial;
-using Kiccc.Ing.PcPos.Core;
 using Kiccc.Ing.PcPos.Tcp;
 using System;
 using System.IO;

@@ -1,8 +1,6 @@
 using PlusDotNetDependencies.Tools;
 using System.Runtime.InteropServices;
-using PlusDotNetDependencies.DBScale;
 using PlusDotNetDependencies.POS.General;
-using PlusDotNetDependencies.VBHelper;
 
 namespace PlusDotNetDependencies.POS.ManshourSimin
 {

@@ -1,7 +1,4 @@
-using PlusDotNetDependencies.Tools;
 using System.Runtime.InteropServices;
-using PlusDotNetDependencies.Scales.Sadr;
-using PlusDotNetDependencies.Scales.Takin;
 
 namespace PlusDotNetDependencies.Scales.General
 {

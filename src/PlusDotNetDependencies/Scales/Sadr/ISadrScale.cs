@@ -1,4 +1,3 @@
-using PlusDotNetDependencies.Tools;
 using System.Runtime.InteropServices;
 
 namespace PlusDotNetDependencies.Scales.Sadr
