@@ -53,16 +53,16 @@ namespace BriviTia.Business
 		{
 			get
 			{
-				byte[] array = new byte[this.Data.Length + 2];
-				array[0] = Convert.ToByte(this.Function);
-				array[1] = this.Length;
-				int num = 0;
+				byte[] crcData = new byte[this.Data.Length + 2];
+				crcData[0] = Convert.ToByte(this.Function);
+				crcData[1] = this.Length;
+				int dataIndex = 0;
 				for (int i = 2; i < 2 + this.Data.Length; i++)
 				{
-					array[i] = this.Data[num];
-					num++;
+					crcData[i] = this.Data[dataIndex];
+					dataIndex++;
 				}
-				return array;
+				return crcData;
 			}
 		}
 
@@ -70,19 +70,19 @@ namespace BriviTia.Business
 		{
 			get
 			{
-				byte[] array = new byte[this.Data.Length + 5];
-				array[0] = this.Address;
-				array[1] = Convert.ToByte(this.Function);
-				array[2] = this.Length;
-				int num = 0;
+				byte[] message = new byte[this.Data.Length + 5];
+				message[0] = this.Address;
+				message[1] = Convert.ToByte(this.Function);
+				message[2] = this.Length;
+				int dataIndex = 0;
 				for (int i = 3; i < 3 + this.Data.Length; i++)
 				{
-					array[i] = this.Data[num];
-					num++;
+					message[i] = this.Data[dataIndex];
+					dataIndex++;
 				}
-				array[array.Length - 2] = this.CRC[0];
-				array[array.Length - 1] = this.CRC[1];
-				return array;
+				message[message.Length - 2] = this.CRC[0];
+				message[message.Length - 1] = this.CRC[1];
+				return message;
 			}
 		}
 
@@ -132,12 +132,12 @@ namespace BriviTia.Business
 			this.Length = rawMessage[2];
 			try
 			{
-				int num = 0;
+				int dataIndex = 0;
 				this.Data = new byte[this.Length];
 				for (int i = 3; i < this.Length + 3; i++)
 				{
-					this.Data[num] = rawMessage[i];
-					num++;
+					this.Data[dataIndex] = rawMessage[i];
+					dataIndex++;
 				}
 			}
 			catch (Exception)
