@@ -5,9 +5,9 @@ namespace BriviTia
 {
 	public class LandaroScaleManager
 	{
-		public LandaroScaleManager(string comPortName, bool enableFunctionTimer = false, int functionTimerInterval = 100, int stabilitySampleCount = 6, double primaryLimit = 15.0, double primaryPrecision = 0.005, double secondaryLimit = 30.0, double secondaryPrecision = 0.01, StopBits stopBits = StopBits.One, Parity parity = Parity.None, int baudrate = 115200, int dataBits = 8)
+		public LandaroScaleManager(string comPortName, bool enableFunctionTimer = false, int functionTimerInterval = 100, int stabilitySampleCount = 6, double primaryLimit = 15.0, double primaryPreceision = 0.005, double secondaryLimit = 30.0, double secondaryPrecision = 0.01, StopBits stopBits = StopBits.One, Parity parity = Parity.None, int baudrate = 115200, int dataBits = 8)
 		{
-			this.CurrentScale = new Scale(stabilitySampleCount, primaryLimit, primaryPrecision, secondaryLimit, secondaryPrecision);
+			this.CurrentScale = new Scale(stabilitySampleCount, primaryLimit, primaryPreceision, secondaryLimit, secondaryPrecision);
 			this.CurrentListerMode = LandaroScaleManager.ListenerMode.Serial;
 			this.listener = new SerialPortListener(this.CurrentScale, comPortName, enableFunctionTimer, functionTimerInterval, stopBits, parity, baudrate, dataBits);
 			LandaroScaleManager.CurrentManager = this;

@@ -30,7 +30,7 @@ namespace BriviTia.Business
 
 		public ModBusMessage(ModBusMessage.Functions currentFunction)
 		{
-			this.CreateOutputMessage(currentFunction);
+			this.createOutputMessage(currentFunction);
 		}
 
 		public static bool ZeroRealDataSaved { get; private set; }
@@ -92,7 +92,7 @@ namespace BriviTia.Business
 
 		public byte[] RawMessage { get; private set; }
 
-		private void CreateOutputMessage(ModBusMessage.Functions function)
+		private void createOutputMessage(ModBusMessage.Functions function)
 		{
 			this.Address = ModBusMessage.DefaultAddress;
 			this.Function = function;

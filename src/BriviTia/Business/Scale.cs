@@ -29,7 +29,7 @@ namespace BriviTia.Business
 
 		public bool CanAddItem { get; set; }
 
-		private double lastRegisteredWeight { get; set; }
+		private double lastRegisterdWeight { get; set; }
 
 		public DateTime LastResponseReceiveTime { get; set; }
 
@@ -48,11 +48,11 @@ namespace BriviTia.Business
 				{
 					this.CanAddItem = false;
 				}
-				else if (!this.CanAddItem && Math.Abs(this.lastRegisteredWeight - this.weight) >= this.ScalePrecision)
+				else if (!this.CanAddItem && Math.Abs(this.lastRegisterdWeight - this.weight) >= this.ScalePrecision)
 				{
 					this.CanAddItem = true;
 				}
-				this.lastRegisteredWeight = this.weight;
+				this.lastRegisterdWeight = this.weight;
 				lock (this.stabilityQueue)
 				{
 					this.stabilityQueue.Enqueue(this.weight);
@@ -149,9 +149,9 @@ namespace BriviTia.Business
 			this.SecondaryPrecision = secondaryPrecision;
 		}
 
-		public bool ApplyTare(double manualTareValue = 0.0)
+		public bool ApplyTare(double manualTarevalue = 0.0)
 		{
-			double tare = (manualTareValue == 0.0) ? this.weight : manualTareValue;
+			double tare = (manualTarevalue == 0.0) ? this.weight : manualTarevalue;
 			if (tare != 0.0)
 			{
 				if (this.weight == 0.0)

@@ -15,7 +15,7 @@ namespace BriviTia.Business
         private ModBusMessage.Functions _lastFunction;
         private Scale _scale;
 
-        public SerialPortListener(Scale currentScale, string comPortName, bool functionTimerEnabled = false, int functionTimerInterval = 100, StopBits stopBits = StopBits.One, Parity parity = Parity.None, int baudrate = 115200, int dataBits = 8)
+        public SerialPortListener(Scale currentScale, string comPortName, bool functionTimerEnbaled = false, int functionTimerInterval = 100, StopBits stopBits = StopBits.One, Parity parity = Parity.None, int baudrate = 115200, int dataBits = 8)
         {
             _pendingBuffer = new byte[0];
             Scale = currentScale;
@@ -29,7 +29,7 @@ namespace BriviTia.Business
                 Parity = parity
             };
             _functionTimer = new System.Timers.Timer();
-            if (functionTimerEnabled)
+            if (functionTimerEnbaled)
             {
                 _functionTimer.Enabled = true;
                 _functionTimer.Interval = functionTimerInterval;

@@ -20,10 +20,10 @@ namespace PlusDotNetDependencies.Manshour
         public event POSResponseHandler POSResponsed;
         public ManshourPOS()
         {
-            MT.Instance.POSResponsed += Instance_POSResponsed;
+            MT.Instance.PosResponsed += Instance_PosResponsed;
         }
 
-        private void Instance_POSResponsed(POSResponse response)
+        private void Instance_PosResponsed(POSResponse response)
         {
             POSResponsed?.Invoke(response);
         }
@@ -135,7 +135,7 @@ namespace PlusDotNetDependencies.Manshour
             _timer.Tick += Timer_Tick;
             _timer.Start();
         }
-        public event POSResponseHandler POSResponsed;
+        public event POSResponseHandler PosResponsed;
         public ActionResult ConnectToSerial(POSType posType, int comPortNumber, PaymentData paymentData, int baudRate)
         {
             try
@@ -314,105 +314,105 @@ namespace PlusDotNetDependencies.Manshour
                         GetTransactionPOS(port, posResponseCode, posSN, posAmount, posCardNumber, posTraceNumber, posRefNumber);
                         var responseCode = Encoding.Default.GetString(posResponseCode).Replace("\0", string.Empty);
 
-                        var statusMessage = "";
+                        var statusMesage = "";
                         if (responseCode.Equals("0"))
                         {
-                            statusMessage = "عملیات پرداخت با موفقیت انجام شد";
+                            statusMesage = "عملیات پرداخت با موفقیت انجام شد";
                         }
                         if (responseCode.Equals("1"))
                         {
-                            statusMessage = "اتمام زمان برای پاسخگویی";
+                            statusMesage = "اتمام زمان برای پاسخگویی";
                         }
                         if (responseCode.Equals("2"))
                         {
-                            statusMessage = "دریافت داده نادرست";
+                            statusMesage = "دریافت داده نادرست";
                         }
                         if (responseCode.Equals("3"))
                         {
-                            statusMessage = "لغو از سمت خریدار";
+                            statusMesage = "لغو از سمت خریدار";
                         }
                         if (responseCode.Equals("4"))
                         {
-                            statusMessage = "عدم اتصال به سرور";
+                            statusMesage = "عدم اتصال به سرور";
                         }
                         if (responseCode.Equals("5"))
                         {
-                            statusMessage = "سیستم مشغول است";
+                            statusMesage = "سیستم مشغول است";
                         }
                         if (responseCode.Equals("6"))
                         {
-                            statusMessage = "تراکنش تکراری";
+                            statusMesage = "تراکنش تکراری";
                         }
                         if (responseCode.Equals("7"))
                         {
-                            statusMessage = "ساعت و تاریخ اشتباه";
+                            statusMesage = "ساعت و تاریخ اشتباه";
                         }
                         if (responseCode.Equals("8"))
                         {
-                            statusMessage = "موجودی کمتر از سفارش است";
+                            statusMesage = "موجودی کمتر از سفارش است";
                         }
                         if (responseCode.Equals("9"))
                         {
-                            statusMessage = "رمز اشتباه";
+                            statusMesage = "رمز اشتباه";
                         }
                         if (responseCode.Equals("10"))
                         {
-                            statusMessage = "تراکنش غیر مجاز";
+                            statusMesage = "تراکنش غیر مجاز";
                         }
                         if (responseCode.Equals("11"))
                         {
-                            statusMessage = "بیش از حد مجاز";
+                            statusMesage = "بیش از حد مجاز";
                         }
                         if (responseCode.Equals("12"))
                         {
-                            statusMessage = "نقض امنیتی";
+                            statusMesage = "نقض امنیتی";
                         }
                         if (responseCode.Equals("13"))
                         {
-                            statusMessage = "اتمام زمان برای پاسخگویی";
+                            statusMesage = "اتمام زمان برای پاسخگویی";
                         }
                         if (responseCode.Equals("14"))
                         {
-                            statusMessage = "بیش از حد مجاز";
+                            statusMesage = "بیش از حد مجاز";
                         }
                         if (responseCode.Equals("15"))
                         {
-                            statusMessage = "کارت غیرفعال";
+                            statusMesage = "کارت غیرفعال";
                         }
                         if (responseCode.Equals("16"))
                         {
-                            statusMessage = "مشکل در صادرکننده پین کد";
+                            statusMesage = "مشکل در صادرکننده پین کد";
                         }
                         if (responseCode.Equals("17"))
                         {
-                            statusMessage = "عملیات متوقف شد";
+                            statusMesage = "عملیات متوقف شد";
                         }
                         if (responseCode.Equals("18"))
                         {
-                            statusMessage = "تراکنش تکراری";
+                            statusMesage = "تراکنش تکراری";
                         }
                         if (responseCode.Equals("19"))
                         {
-                            statusMessage = "عدم اتصال به پوز";
+                            statusMesage = "عدم اتصال به پوز";
                         }
                         if (responseCode.Equals("20"))
                         {
-                            statusMessage = "تنظیمات دستگاه را بررسی نمایید";
+                            statusMesage = "تنظیمات دستگاه را بررسی نمایید";
                         }
                         if (responseCode.Equals("100"))
                         {
-                            statusMessage = "خطای ناشناس";
+                            statusMesage = "خطای ناشناس";
                         }
 
                         if (responseCode.Equals("0"))
                         {
-                            POSResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
+                            PosResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
                                 Encoding.Default.GetString(posCardNumber).Replace("\0", string.Empty), "", "", Encoding.Default.GetString(posRefNumber).Replace("\0", string.Empty), responseCode, "", Encoding.Default.GetString(posTraceNumber).Replace("\0", string.Empty)));
                         }
                         else
                         {
-                            POSResponsed.Invoke(POSResponse.UnSuccessd(responseCode,
-                                statusMessage));
+                            PosResponsed.Invoke(POSResponse.UnSuccessd(responseCode,
+                                statusMesage));
                         }
                         break;
                 }

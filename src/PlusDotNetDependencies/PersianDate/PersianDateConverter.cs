@@ -22,7 +22,7 @@ namespace PlusDotNetDependencies.PersianDate
 
         public string GetGeorgianDateStringCombined(string persianDate, string resultFormat = "yyyy/MM/dd")
         {
-            ParseParams(persianDate);
+            ParsParams(persianDate);
             return _persianCalendar.ToDateTime(_year, _month, _day, 0, 0, 0, 0).ToString(resultFormat).Split(' ')[0];
         }
        
@@ -33,7 +33,7 @@ namespace PlusDotNetDependencies.PersianDate
 
         public DateTime GetGeorgianDateCombined(string persianDate)
         {
-            ParseParams(persianDate);
+            ParsParams(persianDate);
             return _persianCalendar.ToDateTime(_year, _month, _day, 0, 0, 0, 0);
         }
         
@@ -70,7 +70,7 @@ namespace PlusDotNetDependencies.PersianDate
         }
 
 
-        private void ParseParams(string persianDate)
+        private void ParsParams(string persianDate)
         {
             _day = int.Parse(persianDate.Split('/')[2]);
             _month = int.Parse(persianDate.Split('/')[1]);

@@ -150,7 +150,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
 
             if (hangUpRegEx.IsMatch(response))
             {
-                var duration = GetContentBetween(response, "T", "@");
+                var duration = GetContentBetwen(response, "T", "@");
 
                 HangUped?.Invoke(currentLineInfo, int.Parse(duration), string.Empty);
             }
@@ -160,19 +160,19 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
 
             if (dialDigitRegExp.IsMatch(response))
             {
-                var digit = GetContentBetween(response, "D", "@");
+                var digit = GetContentBetwen(response, "D", "@");
 
                 DigitDialed?.Invoke(currentLineInfo, int.Parse(digit));
             }
 
             //Dial
-            Regex dialRegEx = new Regex(DialPattern);
+            Regex DialRegEx = new Regex(DialPattern);
 
-            if (dialRegEx.IsMatch(response))
+            if (DialRegEx.IsMatch(response))
             {
-                var duration = GetContentBetween(response, "T", "@");
+                var duration = GetContentBetwen(response, "T", "@");
 
-                var dialedNumber = GetContentBetween(response, ":", " T");
+                var dialedNumber = GetContentBetwen(response, ":", " T");
 
                 HangUped?.Invoke(currentLineInfo, int.Parse(duration), dialedNumber);
             }
@@ -185,7 +185,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
                 currentLine.Queue.Enqueue(LineAction.Ring);
                 currentLine.LastRingTime = DateTime.Now;
 
-                var count = GetContentBetween(response, "R", "@");
+                var count = GetContentBetwen(response, "R", "@");
 
                 currentLine.LastRingCount = int.Parse(count);
 
@@ -199,13 +199,13 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
             {
                 currentLine.Queue.Enqueue(LineAction.DisplayNumber);
 
-                var number = GetContentBetween(response, "C", "@");
+                var number = GetContentBetwen(response, "C", "@");
 
                 NumberDisplaied?.Invoke(currentLineInfo, number);
             }
         }
 
-        private static string GetContentBetween(string response, string start, string end)
+        private static string GetContentBetwen(string response, string start, string end)
         {
             var startIndex = response.IndexOf(start) + 1;
             var endIndex = response.IndexOf(end);

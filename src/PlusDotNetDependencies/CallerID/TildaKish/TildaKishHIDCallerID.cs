@@ -16,9 +16,9 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
         public event RingHandler Ringed;
         public event MissedCallHandler MissedCall;
 
-        private void CallerID_onDataReceived(TildaCIDHID.Public.CalllogDetail callLogDetail)
+        private void CallerID_onDataReceived(TildaCIDHID.Public.CalllogDetail callogdetail)
         {            
-            TildaKishHelper.ProcessCallLog(_callerID.ProductID, callLogDetail, Answered, PickUped, HangUped, DigitDialed, NumberDisplaied, Ringed, MissedCall);
+            TildaKishHelper.ProcessCallLog(_callerID.ProductID, callogdetail, Answered, PickUped, HangUped, DigitDialed, NumberDisplaied, Ringed, MissedCall);
         }
 
         private void CallerID_onStandby()

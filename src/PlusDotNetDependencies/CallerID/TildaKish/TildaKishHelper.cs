@@ -4,15 +4,15 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 {
     internal class TildaKishHelper
     {
-        internal static void ProcessCallLog(string deviceID, CalllogDetail callLogDetail, AnswereHandler answered, PickUpHandler pickUped, HangUpHandler hangUped, DigitDialHandler digitDialed, DisplayNumberHandler numberDisplaied, RingHandler ringed, MissedCallHandler missedCall)
+        internal static void ProcessCallLog(string deviceID, CalllogDetail callogdetail, AnswereHandler answered, PickUpHandler pickUped, HangUpHandler hangUped, DigitDialHandler digitDialed, DisplayNumberHandler numberDisplaied, RingHandler ringed, MissedCallHandler missedCall)
         {
-            var lineInfo = new LineInfo(deviceID, callLogDetail.LineNumber);
+            var lineInfo = new LineInfo(deviceID, callogdetail.LineNumber);
 
-            var updatedFields = callLogDetail.sUpdateFileds;
+            var updatedFields = callogdetail.sUpdateFileds;
 
-            if (callLogDetail.Status == "Missed Call")
+            if (callogdetail.Status == "Missed Call")
             {
-                missedCall?.Invoke(lineInfo, int.Parse(callLogDetail.Rings));
+                missedCall?.Invoke(lineInfo, int.Parse(callogdetail.Rings));
             }
 
 
@@ -23,17 +23,17 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 
             if (updatedFields.StartsWith("Hookon"))
             {
-                hangUped?.Invoke(lineInfo, callLogDetail.Duration, callLogDetail.DialNumber);
+                hangUped?.Invoke(lineInfo, callogdetail.Duration, callogdetail.DialNumber);
             }
 
             if (updatedFields.StartsWith("Rings"))
             {
-                ringed?.Invoke(lineInfo, int.Parse(callLogDetail.Rings));
+                ringed?.Invoke(lineInfo, int.Parse(callogdetail.Rings));
             }
 
             if (updatedFields.StartsWith("Number-"))
             {
-                numberDisplaied?.Invoke(lineInfo, callLogDetail.Number);
+                numberDisplaied?.Invoke(lineInfo, callogdetail.Number);
             }
 
             if (updatedFields.StartsWith("Hookoff") && !updatedFields.Contains("NewCall"))
@@ -43,7 +43,7 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 
             if (updatedFields.Contains("DigitDialNumber"))
             {
-                var digit = short.Parse(callLogDetail.DigitDialNumber.Substring(callLogDetail.DigitDialNumber.Length - 1, 1));
+                var digit = short.Parse(callogdetail.DigitDialNumber.Substring(callogdetail.DigitDialNumber.Length - 1, 1));
 
                 digitDialed?.Invoke(lineInfo, digit);
             }

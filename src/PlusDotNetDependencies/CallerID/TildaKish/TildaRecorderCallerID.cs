@@ -21,9 +21,9 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
         }
 
 
-        private void ReceiveData(TildaCIDHID.Public.CalllogDetail callLogDetail, object mysender)
+        private void ReciveData(TildaCIDHID.Public.CalllogDetail callogdetail, object mysender)
         {
-            TildaKishHelper.ProcessCallLog(_callerID.DeviceName, callLogDetail, Answered, PickUped, HangUped, DigitDialed, NumberDisplaied, Ringed, MissedCall);
+            TildaKishHelper.ProcessCallLog(_callerID.DeviceName, callogdetail, Answered, PickUped, HangUped, DigitDialed, NumberDisplaied, Ringed, MissedCall);
         }
 
         private void standby(int trynumber, object mysender)
@@ -58,7 +58,7 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 
                 _callerID = new TildaCIDHID.Record.TildaRecordAllLines();
 
-                _callerID.AllRecDataReceive += ReceiveData;
+                _callerID.AllRecDataReceive += ReciveData;
                 _callerID.AllRecConnect += connect;
                 _callerID.AllRecDisConnect += disconnect;
                 _callerID.AllRecStandby += standby;

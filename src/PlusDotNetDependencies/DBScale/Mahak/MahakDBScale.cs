@@ -18,11 +18,11 @@ namespace PlusDotNetDependencies.DBScale.Mahak
         #region Methods
         public MahakDBScale()
         {
-            _timer = new System.Timers.Timer();
-            _timer.Interval = 500;
-            _timer.Elapsed += Timer_Elapsed;
-            _timer.Start();
-            _timer.AutoReset = false;
+            Timer = new System.Timers.Timer();
+            Timer.Interval = 500;
+            Timer.Elapsed += Timer_Elapsed;
+            Timer.Start();
+            Timer.AutoReset = false;
         }
 
         public void ResetEventHandler()
@@ -214,7 +214,7 @@ namespace PlusDotNetDependencies.DBScale.Mahak
 
         public double GetWeight(DBScaleConnectionInfo dBScaleConnection)
         {
-            _timer.Stop();
+            Timer.Stop();
             lock (lockObj)
             {
                 using (SqlConnection cnn = new SqlConnection(GenerateConnection(dBScaleConnection)))
@@ -236,26 +236,26 @@ namespace PlusDotNetDependencies.DBScale.Mahak
                     finally
                     {
                         cnn.Close();
-                        _timer.Start();
+                        Timer.Start();
                     }
                 }
             }
         }
-        private System.Timers.Timer _timer;
+        private System.Timers.Timer Timer;
         private DBScaleConnectionInfo _dBScaleConnection;
         private object lockObj = new object();
         public void Connect(DBScaleConnectionInfo dBScaleConnection)
         {
             _dBScaleConnection = dBScaleConnection;
-            _timer = new System.Timers.Timer();
-            _timer.Interval = 500;
-            _timer.Elapsed += Timer_Elapsed;
-            _timer.Start();
+            Timer = new System.Timers.Timer();
+            Timer.Interval = 500;
+            Timer.Elapsed += Timer_Elapsed;
+            Timer.Start();
         }
         public void Dispose()
         {
-            _timer.Stop();
-            _timer.Dispose();
+            Timer.Stop();
+            Timer.Dispose();
         }
     }
 

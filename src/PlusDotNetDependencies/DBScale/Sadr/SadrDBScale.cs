@@ -21,12 +21,12 @@ namespace PlusDotNetDependencies.DBScale.Sadr
             if (!TestConnection(dBScaleConnection))
                 return ActionResult.UnSuccessResult("مشکل در ارتباط با پایگاه داده ترازو. لطفا تنظیمات اتصال را بررسی کنید.");
 
-            IEnumerable<int> existingPartIDs = GetExistingPartIDs(parts, dBScaleConnection);
-            if (existingPartIDs == null)
+            IEnumerable<int> existPart = GetExistpart(parts, dBScaleConnection);
+            if (existPart == null)
                 return ActionResult.UnSuccessResult("خطا در خواندن اطلاعات از دیتابیس ترازو.");
 
-            UpdateParts(parts.Where(x => existingPartIDs.Contains(x.ID)), false, dBScaleConnection);
-            return InsertPart(parts.Where(x => !existingPartIDs.Contains(x.ID)), false, dBScaleConnection);
+            UpdateParts(parts.Where(x => existPart.Contains(x.ID)), false, dBScaleConnection);
+            return InsertPart(parts.Where(x => !existPart.Contains(x.ID)), false, dBScaleConnection);
         }
 
         public void DeletePatrs(IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
@@ -129,7 +129,7 @@ namespace PlusDotNetDependencies.DBScale.Sadr
             }
         }
 
-        private IEnumerable<int> GetExistingPartIDs(IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
+        private IEnumerable<int> GetExistpart(IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
         {
             List<int> result = new List<int>();
             using (SqlConnection cnn = new SqlConnection(GenerateConnection(dBScaleConnection)))

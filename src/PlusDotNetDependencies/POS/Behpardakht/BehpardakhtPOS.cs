@@ -23,7 +23,7 @@ namespace PlusDotNetDependencies.POS.Behpardakht
             }
             try
             {
-                Task.Factory.StartNew(SendValue, new TCPPayReq()
+                Task.Factory.StartNew(Sendvalue, new TCPPayReq()
                 {
                     IpAddress = ipAddress,
                     PaymentData = paymentData,
@@ -39,11 +39,11 @@ namespace PlusDotNetDependencies.POS.Behpardakht
             }
         }
 
-        private void SendValue(object payReqObj)
+        private void Sendvalue(object payReqObj)
         {
             var payReq = (TCPPayReq)payReqObj;
             ServicePointManager.Expect100Continue = false;
-            var receiveData = new byte[10025];
+            var recieveData = new byte[10025];
             _client = new TcpClient(payReq.IpAddress, ushort.Parse(payReq.Port));
             var stream = _client.GetStream();
             string request = "{\"ServiceCode\" :\"1";
@@ -55,10 +55,10 @@ namespace PlusDotNetDependencies.POS.Behpardakht
             var sentData = Encoding.ASCII.GetBytes(request);
 
             stream.Write(sentData, 0, sentData.Length);
-            stream.Read(receiveData, 0, receiveData.Length);
+            stream.Read(recieveData, 0, recieveData.Length);
 
             _client.Close();
-            var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(receiveData));
+            var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(recieveData));
 
             OnPOSResponsed(ParseJson(values));
         }

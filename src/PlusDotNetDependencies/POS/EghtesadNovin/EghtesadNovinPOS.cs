@@ -108,7 +108,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
         private ActionResult ConnectToLAN(ECRType ecrType, string ipAddress, string port, PaymentData paymentData)
         {
 
-            CloseSocketIfNot();
+            CloseSockettIfNot();
 
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -178,7 +178,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
             FireEvent(response);
         }
 
-        private void CloseSocketIfNot()
+        private void CloseSockettIfNot()
         {
             try
             {
@@ -211,10 +211,10 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
 
         }
 
-        private void FireEvent(string responseString)
+        private void FireEvent(string responsString)
         {
             var converter = new PersianDateConverter();
-            var res = Parse(responseString);
+            var res = Parse(responsString);
             POSResponse response;
             if (res.responseCode == 0 && res.responseType == Responsetype.Switch)
             {

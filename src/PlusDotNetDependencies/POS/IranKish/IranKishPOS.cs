@@ -13,18 +13,18 @@ namespace PlusDotNetDependencies.POS.IranKish
 {
     class IranKishPOS : POSBase
     {
-        private SerialIngenico _serialDriver = null;
+        private SerialIngenico _driver = null;
         private TcpIngenico _tcpDriver = null;
 
         public IranKishPOS()
         {
-            _serialDriver = new SerialIngenico();
+            _driver = new SerialIngenico();
             _tcpDriver = new TcpIngenico();
-            _serialDriver.ResponseReceived += Driver_ResponseReceived;
-            _tcpDriver.ResponseReceived += Driver_ResponseReceived;
+            _driver.ResponseReceived += _driver_ResponseReceived;
+            _tcpDriver.ResponseReceived += _driver_ResponseReceived;
         }
 
-        private void Driver_ResponseReceived(object sender, ResponseReceivedEventArgs e)
+        private void _driver_ResponseReceived(object sender, ResponseReceivedEventArgs e)
         {
 
             var serializer = new XmlSerializer(typeof(Response));
@@ -68,9 +68,9 @@ namespace PlusDotNetDependencies.POS.IranKish
         }
         public override void ClosePort()
         {
-            _serialDriver.ResetService();
+            _driver.ResetService();
             _tcpDriver.ResetService();
-            _serialDriver.TerminateService();
+            _driver.TerminateService();
             _tcpDriver.TerminateService();
         }
 
@@ -92,8 +92,8 @@ namespace PlusDotNetDependencies.POS.IranKish
         {
             try
             {
-                _serialDriver.InitiateService(deviceInfo.Serial, deviceInfo.AcceptorCode, deviceInfo.TerminalNumber, com, 115200, 8, SerialPortStopBit.One, SerialPortParity.None, 200);
-                _serialDriver.BeginSale(paymentData.Amount.ToString());
+                _driver.InitiateService(deviceInfo.Serial, deviceInfo.AcceptorCode, deviceInfo.TerminalNumber, com, 115200, 8, SerialPortStopBit.One, SerialPortParity.None, 200);
+                _driver.BeginSale(paymentData.Amount.ToString());
                 return ActionResult.SuccessResult();
             }
             catch (Exception ex)

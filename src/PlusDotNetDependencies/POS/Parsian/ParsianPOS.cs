@@ -114,10 +114,10 @@ namespace PlusDotNetDependencies.POS.Parsian
             _pcpos.KeyValue = string.Empty;
         }
 
-        private void ResponseReady(string rawResponse)
+        private void ResponseReady(string raw_response)
         {
-            rawResponse = rawResponse.Replace('\0', ' ').Trim();
-            if (string.IsNullOrWhiteSpace(rawResponse))
+            raw_response = raw_response.Replace('\0', ' ').Trim();
+            if (string.IsNullOrWhiteSpace(raw_response))
                 return;
 
             if (_pcpos == null)

@@ -37,7 +37,7 @@ namespace PlusDotNetDependencies.POS.Saderat
                 req.amount = paymentData.Amount.ToString();
                 transaction.request = req;
 
-                if (transaction.SendMessage(0) != 0)
+                if ((transaction.SendMessage(0) != 0))
                 {
                     return ActionResult.UnSuccessResult("خطا در ارسال");
                 }

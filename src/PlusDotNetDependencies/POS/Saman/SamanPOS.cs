@@ -6,33 +6,33 @@ namespace PlusDotNetDependencies.POS.Saman
 {
     public class SamanPOS : POSBase
     {
-        private PcPosFactory _pcPosFactory;  
+        private PcPosFactory _PcPosFactory;  
 
         protected override ActionResult ConnectToLAN(string ipAddress, string port, PaymentData paymentData, DeviceInfo deviceInfo)
         {
-            _pcPosFactory = new PcPosFactory();
-            _pcPosFactory.PosResultReceived += PcPosFactory_PosResultReceived;
-            _pcPosFactory.SetLan(ipAddress);
-            _pcPosFactory.Initialization(ResponseLanguage.Persian, 0, AsyncType.Async);
+            _PcPosFactory = new PcPosFactory();
+            _PcPosFactory.PosResultReceived += PcPosFactory_PosResultReceived;
+            _PcPosFactory.SetLan(ipAddress);
+            _PcPosFactory.Initialization(ResponseLanguage.Persian, 0, AsyncType.Async);
 
-            _pcPosFactory.PcStarterPurchase(paymentData.Amount.ToString(), string.Empty, string.Empty, string.Empty, null, null);
+            _PcPosFactory.PcStarterPurchase(paymentData.Amount.ToString(), string.Empty, string.Empty, string.Empty, null, null);
             return ActionResult.SuccessResult();
         }
 
         protected override ActionResult ConnectToSerial(string com, PaymentData paymentData, DeviceInfo deviceInfo)
         {
-            _pcPosFactory = new PcPosFactory();
-            _pcPosFactory.PosResultReceived += PcPosFactory_PosResultReceived;
-            _pcPosFactory.SetCom(com);
-            _pcPosFactory.Initialization(ResponseLanguage.Persian, 0, AsyncType.Async);
+            _PcPosFactory = new PcPosFactory();
+            _PcPosFactory.PosResultReceived += PcPosFactory_PosResultReceived;
+            _PcPosFactory.SetCom(com);
+            _PcPosFactory.Initialization(ResponseLanguage.Persian, 0, AsyncType.Async);
 
-            _pcPosFactory.PcStarterPurchase(paymentData.Amount.ToString(), string.Empty, string.Empty, string.Empty, null, null);
+            _PcPosFactory.PcStarterPurchase(paymentData.Amount.ToString(), string.Empty, string.Empty, string.Empty, null, null);
             return ActionResult.SuccessResult();
         }
 
         public override void ClosePort()
         {
-            _pcPosFactory.Dispose();
+            _PcPosFactory.Dispose();
         }
 
         private string GenerateMessage(PaymentData paymentData)
@@ -43,7 +43,7 @@ namespace PlusDotNetDependencies.POS.Saman
 
         private void PcPosFactory_PosResultReceived(PosResult posResult)
         {
-            var transactionType = _pcPosFactory.GetTransactionType();
+            var transactionType = _PcPosFactory.GetTransactionType();
 
             if (transactionType == TransactionType.PcStarterPurchase ||
                 transactionType == TransactionType.PcStarterPurchase_Balance)

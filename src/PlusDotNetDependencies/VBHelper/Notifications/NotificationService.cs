@@ -8,7 +8,7 @@ namespace PlusDotNetDependencies.VBHelper.Notifications
 {
     public class NotificationService
     {
-        private const string _ixvozaNotificationUrl = "https://portal.vendor.example:8003/api/Notification/GetByPlaceOfNotificationKey";
+        private const string _ixvozaNotificatoinUrl = "https://portal.vendor.example:8003/api/Notification/GetByPlaceOfNotificationKey";
         private const string _notificationFolderName = "NotificationImages";
         private const string _notificationUserName = "YOUR_USER_NAME";
         private const string _notificationPassword = "YOUR_PASSWORD";
@@ -101,7 +101,7 @@ namespace PlusDotNetDependencies.VBHelper.Notifications
         {
             try
             {
-                var authentication = new AuthenticationDTO
+                var autentication = new AutenticationDTO
                 {
                     AccountKey = "YOUR_ACCOUNT_KEY",
                     AccountType = 1,
@@ -109,18 +109,18 @@ namespace PlusDotNetDependencies.VBHelper.Notifications
                     Password = _notificationPassword
                 };
 
-                var notificationPlace = new NotificationPlaceDTO
+                var notificatoinPlace = new NotificationPlaceDTO
                 {
                     releaseKey = releaseKey,
                     displayKey = displayKey
                 };
 
-                var request = (HttpWebRequest)WebRequest.Create(_ixvozaNotificationUrl);
+                var request = (HttpWebRequest)WebRequest.Create(_ixvozaNotificatoinUrl);
                 request.ContentType = "application/json";
                 request.Method = "POST";
                 using (var sw = new StreamWriter(request.GetRequestStream()))
                 {
-                    var data = new { AccountInfo = authentication, notificationPlace = notificationPlace };
+                    var data = new { AccountInfo = autentication, notificationPlace = notificatoinPlace };
                     var json = JsonConvert.SerializeObject(data);
                     sw.Write(json);
                 }
@@ -138,7 +138,7 @@ namespace PlusDotNetDependencies.VBHelper.Notifications
         }
     }
 
-    public class AuthenticationDTO
+    public class AutenticationDTO
     {
         public string AccountKey { get; set; }
         public int AccountType { get; set; }
