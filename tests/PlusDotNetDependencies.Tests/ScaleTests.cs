@@ -100,7 +100,7 @@ namespace PlusDotNetDependencies.Tests
         }
 
         [Fact]
-        public void TakinBadCrcAndWeightCodesBecomeStatusesAndSixEqualSamplesAStableWeight()
+        public void TakinBadFramesAndWeightCodesBecomeStatusesAndSixEqualSamplesAStableWeight()
         {
             using (var pty = new SerialHarness())
             {
@@ -122,6 +122,12 @@ namespace PlusDotNetDependencies.Tests
                     pty.Write(Frame(Functions.GetWeight, "500,70000"));
                     Assert.Equal(Tuple.Create(0.5, sample == 6), Next(_weights));
                 }
+                pty.Write(Frame(Functions.GetWeight, "1000")); // no second field: dropped, and the next frame reads whole
+                Thread.Sleep(500);
+                pty.Write(Frame(Functions.GetWeight, "1500,70000"));
+                Assert.Equal(Tuple.Create(1.5, false), Next(_weights));
+                pty.Write(Frame((Functions)25, "0")); // a function code the scale does not have
+                Await(_statuses, s => s == "ErrorGeneral");
                 scale.Dispose();
             }
         }
@@ -274,6 +280,9 @@ namespace PlusDotNetDependencies.Tests
             manager.ClearTare();
             Assert.Equal(0, manager.CurrentScale.Tare);
             Assert.Equal("Weight", changes.Single());
+            Assert.Equal(2.0, manager.CurrentScale.Weight); // the load stays on the scale
+            Assert.True(manager.CurrentScale.ApplyTare(0.5));
+            Assert.Equal(0.5, manager.CurrentScale.Tare); // a tare given by hand, with a load on the scale
         }
 
         [Fact]

@@ -122,7 +122,7 @@ namespace BriviTia.Business
 			}
 			try
 			{
-				this.Function = (ModBusMessage.Functions)Enum.Parse(typeof(ModBusMessage.Functions), rawMessage[1].ToString());
+				this.Function = (ModBusMessage.Functions)Enum.Parse(typeof(ModBusMessage.Functions), Enum.GetName(typeof(ModBusMessage.Functions), rawMessage[1]));
 			}
 			catch (Exception)
 			{

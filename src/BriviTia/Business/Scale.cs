@@ -164,7 +164,7 @@ namespace BriviTia.Business
 					{
 						return false;
 					}
-					this.Tare = this.weight;
+					this.Tare = tare;
 				}
 			}
 			return true;
@@ -177,7 +177,7 @@ namespace BriviTia.Business
 				double weight = 0.0;
 				if (this.DisplayWeight > 0.0)
 				{
-					weight = this.Tare;
+					weight = this.weight;
 				}
 				else
 				{

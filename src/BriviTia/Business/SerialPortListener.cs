@@ -112,7 +112,7 @@ namespace BriviTia.Business
             catch (Exception)
             {
                 _serialPort.ReadExisting();
-                _pendingBuffer = new byte[50];
+                _pendingBuffer = new byte[0];
             }
         }
 
