@@ -73,8 +73,9 @@ namespace PlusDotNetDependencies.Tests
             StubQueueLineEvent(4, 2, 0, null);
             StubQueueLineEvent(8, 2, 4, null);
             StubQueueLineEvent(10, 0, 0, null);
+            StubQueueLineEvent(164, 0, 0, "09127654321"); // a number the box kept offline: line 1, as the code reads it
             Expect("Ringed 5-2 3", "NumberDisplaied 5-2 09121234567", "Answered 5-2", "DigitDialed 5-2 7", "HangUped 5-2 42 ",
-                "PickUped 5-2", "MissedCall 5-2 4", "DeviceStateChanged Disconnected 1 0");
+                "PickUped 5-2", "MissedCall 5-2 4", "DeviceStateChanged Disconnected 1 0", "NumberDisplaied 5-1 09127654321");
         }
 
         [Theory]
@@ -94,6 +95,19 @@ namespace PlusDotNetDependencies.Tests
             UiThread.Run(() => { _callerID.Disconnect(); return true; });
             Expect("Ringed 2-3 2", "NumberDisplaied 2-3 0912", "Answered 2-3", "DigitDialed 2-3 9", "HangUped 2-3 30 09",
                 "PickUped 2-3", "MissedCall 2-3 4", $"DeviceStateChanged Disconnected {device} 4");
+        }
+
+        [Fact]
+        public void ATildaHidBoxConnectedAgainHandsOnEachLineChangeOnce()
+        {
+            var box = UiThread.Run(() => new CallerID.TildaKish.TildaKishHIDCallerID());
+            box.Ringed += (l, rings) => _events.Add($"Ringed {l} {rings}");
+            Assert.True(UiThread.Run(() => box.Connect("")).IsSuccess);
+            Assert.True(UiThread.Run(() => box.Connect("")).IsSuccess);
+            TildaBox.Deliver(new CalllogDetail { LineNumber = 1, sUpdateFileds = "Rings", Rings = "1" });
+            Expect("Ringed TildaHID-1 1");
+            Assert.False(_events.TryTake(out var more, 500), more);
+            UiThread.Run(() => { box.Disconnect(); return true; });
         }
 
         [Fact]

@@ -99,14 +99,29 @@ namespace PlusDotNetDependencies.Tests
                 Assert.True(weights.TryTake(out var first, TimeSpan.FromSeconds(20)), "no WeightChanged");
                 Assert.Equal(1.25, first);
                 _server.Execute(_info, "UPDATE mAction SET Result = 2500 WHERE HostId = 1");
-                double second; // the first reading may come twice: the constructor's one-shot timer and Connect's both read it
-                do
-                {
-                    Assert.True(weights.TryTake(out second, TimeSpan.FromSeconds(20)), "no WeightChanged after the change");
-                }
-                while (second == first);
+                Assert.True(weights.TryTake(out var second, TimeSpan.FromSeconds(20)), "no WeightChanged after the change");
                 Assert.Equal(2.5, second);
                 Assert.Equal(2.5, scale.GetWeight(_info));
+
+                var unset = _server.Info(_info.Database);
+                unset.ConnectionMethod = ScaleConnectionMethod.None;
+                Assert.ThrowsAny<Exception>(() => scale.GetWeight(unset)); // the host's read fails, and the polling goes on
+                _server.Execute(_info, "UPDATE mAction SET Result = 3000 WHERE HostId = 1");
+                Assert.True(weights.TryTake(out var third, TimeSpan.FromSeconds(20)), "no WeightChanged after a failed read");
+                Assert.Equal(3.0, third);
+                var former = (System.Timers.Timer)SerialHarness.Find(scale, "Timer");
+                scale.Connect(_info);
+                Assert.False(former.Enabled); // connected again: one poll, not two
+            }
+
+            var refused = _server.Info(_info.Database);
+            refused.Password = "wrong";
+            using (var scale = new MahakDBScale())
+            {
+                scale.WeightChanged += (weight, isStable) => weights.Add(weight);
+                scale.Connect(refused);
+                Assert.ThrowsAny<SqlException>(() => scale.GetWeight(refused));
+                Assert.False(weights.TryTake(out var none, 2000), "WeightChanged " + none); // no reading, no weight
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -100,6 +101,24 @@ namespace PlusDotNetDependencies.Tests
         }
 
         [Fact]
+        public void AnAsanPardakhtSaleIsDatedInThePersianCalendarWhateverTheMachinesCulture()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH"); // not a Gregorian calendar, as fa-IR's on Windows
+            try
+            {
+                var approved = Pay(POSType.AsanPardakht, ConnectionType.LAN, "125000");
+                var today = DateTime.Now;
+                var persian = new PersianCalendar();
+                Assert.StartsWith($"{persian.GetYear(today)}/{persian.GetMonth(today)}/{persian.GetDayOfMonth(today)} ", approved.DateTime);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void TooShortAmountsAndUnknownKindsAreRefusedAndBehpardakhtHasNoSerialSale()
         {
             foreach (var posType in new[] { POSType.Behpardakht, POSType.Fanava, POSType.AsanPardakht })
@@ -129,6 +148,9 @@ namespace PlusDotNetDependencies.Tests
             var unreachable = Pay(POSType.Behpardakht, ConnectionType.LAN, "125000", VendorWebFixture.FreePort().ToString());
             Assert.False(unreachable.IsSuccessful);
             Assert.NotEmpty(unreachable.Message);
+
+            Assert.False(PayOverLoopback(POSType.Behpardakht, null, out request).IsSuccessful);
+            Assert.Throws<ObjectDisposedException>(() => ((TcpClient)SerialHarness.Find(this, "_pos._pos._client")).Client.Available); // closed after the reset
         }
 
         [Fact]
@@ -148,6 +170,9 @@ namespace PlusDotNetDependencies.Tests
             var dropped = PayOverLoopback(POSType.Eghtesad, null, out request);
             Assert.False(dropped.IsSuccessful);
             Assert.NotEmpty(dropped.Message);
+
+            Assert.False(Connect(POSType.Eghtesad, ConnectionType.LAN, "125000", VendorWebFixture.FreePort().ToString()).IsSuccess);
+            Assert.Throws<ObjectDisposedException>(() => ((Socket)SerialHarness.Find(this, "_pos._pos._socket")).Available); // released when the connect fails
         }
 
         [Fact]
@@ -194,6 +219,19 @@ namespace PlusDotNetDependencies.Tests
             var declined = Next();
             Assert.False(declined.IsSuccessful);
             Assert.Equal(new[] { "8", "موجودی کمتر از سفارش است" }, new[] { declined.ResponseCode, declined.Message });
+            StubSetDeclineCode(null);
+
+            UiThread.Run(() => { pos.Dispose(); return true; });
+            var next = UiThread.Run(() => new ManshourPOS()); // the host's next wrapper: the box is polled again, for it alone
+            next.POSResponsed += _responses.Add;
+            Assert.True(UiThread.Run(() => next.ConnectToSerial(POSType.Saman, 3, 115200, paymentData)).IsSuccess);
+            Assert.True(Next().IsSuccessful);
+            Assert.False(_responses.TryTake(out var twice, 1000), "the disposed wrapper answered too");
+
+            // The caller ID connects to the box before the sale's answer is polled: the answer still comes.
+            Assert.True(UiThread.Run(() => { next.ConnectToSerial(POSType.Saman, 3, 115200, paymentData); return MT.Instance.Connect(""); }).IsSuccess);
+            Assert.True(Next().IsSuccessful);
+            UiThread.Run(() => { next.Dispose(); return true; });
         }
 
         // Plays a LAN terminal on 127.0.0.1: takes the one request the kind sends and answers it with reply

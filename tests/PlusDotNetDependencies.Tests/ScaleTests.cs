@@ -165,6 +165,7 @@ namespace PlusDotNetDependencies.Tests
             scale.Tare();
             scale.PlusTare();
             Assert.Equal(new[] { "SendCommandConfirmed", "SendCommandConfirmed", "SendCommandConfirmed" }, new[] { Next(_statuses), Next(_statuses), Next(_statuses) });
+            SadrPosScale.PosScaleDevice.DeliverWeight("--"); // no number: no weight
             scale.FireEvent("GetWeight");
             Assert.Equal(Tuple.Create(12500.0, true), Next(_weights));
             scale.Dispose();
@@ -183,7 +184,27 @@ namespace PlusDotNetDependencies.Tests
             scale.Tare();
             scale.PlusTare();
             Assert.Equal(new[] { "IHaveNotZeroCommand", "OutOfZeroCommand", "IHaveNotZeroCommand" }, new[] { Next(_statuses), Next(_statuses), Next(_statuses) });
+            NewDLL.NewMahakScale.PlaceScale("127.0.0.1", -250); // below the tare
+            scale.FireEvent("GetWeight");
+            Assert.Equal(Tuple.Create(-0.25, true), Next(_weights));
             scale.Dispose();
+        }
+
+        [Fact]
+        public void AScaleStartedAgainReleasesItsFormerPort()
+        {
+            using (var pty = new SerialHarness())
+            {
+                var scale = Start(ScaleType.NewTackin, pty.PortName);
+                var former = (SerialPort)SerialHarness.Find(scale, "_scale._port");
+                scale.Start(ScaleType.Takin, pty.PortName);
+                Assert.False(former.IsOpen);
+                var takin = (Scales.Takin.TakinScale)SerialHarness.Find(scale, "_scale");
+                former = (SerialPort)SerialHarness.Find(takin, "_scaleManager.listener._serialPort");
+                takin.Start(pty.PortName);
+                Assert.False(former.IsOpen);
+                scale.Dispose();
+            }
         }
 
         [Fact]

@@ -45,6 +45,7 @@ namespace PlusDotNetDependencies.Manshour
 
         public void Dispose()
         {
+            MT.Instance.PosResponsed -= Instance_PosResponsed;
             MT.Instance.Dispose();
         }
     }
@@ -140,6 +141,7 @@ namespace PlusDotNetDependencies.Manshour
         {
             try
             {
+                _timer.Start();
                 var manshourPosType = GetManshourPosType(posType);
                 SendNumberToPosDevice(0, comPortNumber, (int)manshourPosType, paymentData.Merchant, "تاریخ",
                     "شماره فاکتور", "مشتری", paymentData.Date,
@@ -239,7 +241,7 @@ namespace PlusDotNetDependencies.Manshour
         private void Timer_Tick(object sender, EventArgs e)
         {
             var buffer = new byte[300];
-            var answerCode = GetNewAnswer(buffer);
+            var answerCode = sender is short takenAnswer ? takenAnswer : GetNewAnswer(buffer); // an answer Connect took comes as the sender
             if (answerCode != 0)
             {
                 short dev = 1;
@@ -301,7 +303,7 @@ namespace PlusDotNetDependencies.Manshour
                         GetOffline(ref dev, callerIdType, offlineNumber);
                         GetOffline(ref dev, callerIdType, offlineNumber);
                         GetOffline(ref dev, callerIdType, offlineNumber);
-                        NumberDisplaied?.Invoke(new LineInfo(dev.ToString(), lin), Encoding.Default.GetString(offlineNumber));
+                        NumberDisplaied?.Invoke(new LineInfo(dev.ToString(), lin), Encoding.Default.GetString(offlineNumber).Replace("\0", string.Empty));
                         break;
                     case 21:
                         var port = new byte[300];
@@ -406,12 +408,12 @@ namespace PlusDotNetDependencies.Manshour
 
                         if (responseCode.Equals("0"))
                         {
-                            PosResponsed.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
+                            PosResponsed?.Invoke(POSResponse.Successd(Encoding.Default.GetString(posAmount).Replace("\0", string.Empty),
                                 Encoding.Default.GetString(posCardNumber).Replace("\0", string.Empty), "", "", Encoding.Default.GetString(posRefNumber).Replace("\0", string.Empty), responseCode, "", Encoding.Default.GetString(posTraceNumber).Replace("\0", string.Empty)));
                         }
                         else
                         {
-                            PosResponsed.Invoke(POSResponse.UnSuccessd(responseCode,
+                            PosResponsed?.Invoke(POSResponse.UnSuccessd(responseCode,
                                 statusMesage));
                         }
                         break;
@@ -426,6 +428,7 @@ namespace PlusDotNetDependencies.Manshour
                 var start = DateTime.Now;
                 var isConnected = false;
                 short deviceIndex = 0;
+                _timer.Start();
                 GetListDevice();
                 while (!isConnected && DateTime.Now < start.AddSeconds(1))
                 {
@@ -442,6 +445,9 @@ namespace PlusDotNetDependencies.Manshour
                                 GetDeviceConnect(ref deviceIndex, ref serialDevice, ref lineCount);
                                 DeviceStateChanged?.Invoke(DeviceState.Connected, deviceIndex.ToString(), lineCount);
                                 isConnected = true;
+                                break;
+                            default:
+                                Timer_Tick(answerCode, EventArgs.Empty);
                                 break;
                         }
                     }

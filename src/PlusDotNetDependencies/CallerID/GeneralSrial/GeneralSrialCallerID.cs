@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO.Ports;
@@ -26,16 +27,16 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
         {
             public LineData()
             {
-                Queue = new Queue<LineAction>();
+                Queue = new ConcurrentQueue<LineAction>();
             }
             public int PortNumber { get; set; }
-            public Queue<LineAction> Queue { get; set; }
+            public ConcurrentQueue<LineAction> Queue { get; set; }
             public DateTime LastRingTime { get; set; }
             public int LastRingCount { get; set; }
 
         }
 
-        private Dictionary<int, LineData> lineList = new Dictionary<int, LineData>();
+        private ConcurrentDictionary<int, LineData> lineList = new ConcurrentDictionary<int, LineData>();
 
         private readonly Timer _timer;
 
@@ -79,7 +80,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
                         if (DateTime.Now - line.Value.LastRingTime > new TimeSpan(0, 0, 6))
                         {
                             MissedCall?.Invoke(new LineInfo(serialPort.PortName, line.Key), line.Value.LastRingCount);
-                            line.Value.Queue = new Queue<LineAction>();
+                            line.Value.Queue = new ConcurrentQueue<LineAction>();
                         }
                         break;
                 }
@@ -112,7 +113,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
             {
                 currentLine = new LineData();
 
-                lineList.Add(currentLineInfo.PortNumber, currentLine);
+                lineList.TryAdd(currentLineInfo.PortNumber, currentLine);
             }
 
             //Hook off
@@ -142,7 +143,7 @@ namespace PlusDotNetDependencies.CallerID.GeneralSrial
                         break;
                 }
 
-                currentLine.Queue = new Queue<LineAction>();
+                currentLine.Queue = new ConcurrentQueue<LineAction>();
             }
 
             //Hook on

@@ -53,6 +53,7 @@ namespace PlusDotNetDependencies.CallerID.TildaKish
 
         public ActionResult Connect(string portNumber)
         {
+            _callerID?.Dispose();
             _callerID = new TildaCIDHID.HID.HIDCallerID();
 
             _callerID.HIDConnect += CallerID_onConnect;

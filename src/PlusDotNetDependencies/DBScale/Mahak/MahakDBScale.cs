@@ -214,7 +214,6 @@ namespace PlusDotNetDependencies.DBScale.Mahak
 
         public double GetWeight(DBScaleConnectionInfo dBScaleConnection)
         {
-            Timer.Stop();
             lock (lockObj)
             {
                 using (SqlConnection cnn = new SqlConnection(GenerateConnection(dBScaleConnection)))
@@ -226,12 +225,13 @@ namespace PlusDotNetDependencies.DBScale.Mahak
 
                     try
                     {
+                        Timer.Stop();
                         cnn.Open();
                         return double.Parse(Convert.ToString(cmd.ExecuteScalar())) / 1000;
                     }
                     catch (Exception ex)
                     {
-                        return 0;
+                        throw;
                     }
                     finally
                     {
@@ -247,6 +247,7 @@ namespace PlusDotNetDependencies.DBScale.Mahak
         public void Connect(DBScaleConnectionInfo dBScaleConnection)
         {
             _dBScaleConnection = dBScaleConnection;
+            Timer.Dispose();
             Timer = new System.Timers.Timer();
             Timer.Interval = 500;
             Timer.Elapsed += Timer_Elapsed;

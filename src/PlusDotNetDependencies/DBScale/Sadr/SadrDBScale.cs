@@ -132,6 +132,8 @@ namespace PlusDotNetDependencies.DBScale.Sadr
         private IEnumerable<int> GetExistpart(IEnumerable<Part> parts, DBScaleConnectionInfo dBScaleConnection)
         {
             List<int> result = new List<int>();
+            if (!parts.Any())
+                return result;
             using (SqlConnection cnn = new SqlConnection(GenerateConnection(dBScaleConnection)))
                 try
                 {

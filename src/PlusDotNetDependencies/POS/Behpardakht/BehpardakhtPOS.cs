@@ -54,10 +54,15 @@ namespace PlusDotNetDependencies.POS.Behpardakht
             request += "\"}";
             var sentData = Encoding.ASCII.GetBytes(request);
 
-            stream.Write(sentData, 0, sentData.Length);
-            stream.Read(recieveData, 0, recieveData.Length);
-
-            _client.Close();
+            try
+            {
+                stream.Write(sentData, 0, sentData.Length);
+                stream.Read(recieveData, 0, recieveData.Length);
+            }
+            finally
+            {
+                _client.Close();
+            }
             var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(recieveData));
 
             OnPOSResponsed(ParseJson(values));

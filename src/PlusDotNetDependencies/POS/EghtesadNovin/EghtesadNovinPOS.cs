@@ -77,6 +77,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
         {
             try
             {
+                _port?.Close();
                 _port = new SerialPort(com, 115200, Parity.None, 8, StopBits.One);
                 _port.DataReceived += port_DataReceived;
                 if (!_port.IsOpen)
@@ -98,6 +99,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
             }
             catch (Exception ex)
             {
+                _port?.Close();
                 return ActionResult.UnSuccessResult(ex.Message);
             }
 
@@ -125,6 +127,7 @@ namespace PlusDotNetDependencies.POS.EghtesadNovin
             }
             catch (Exception ex)
             {
+                _socket.Close();
                 return ActionResult.UnSuccessResult(ex.Message + Environment.NewLine);
             }
             if (ecrType == ECRType.ECR_1)

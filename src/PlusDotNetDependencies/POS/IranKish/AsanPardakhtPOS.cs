@@ -99,7 +99,7 @@ namespace PlusDotNetDependencies.POS.IranKish
                 var dt = Convert.ToDateTime(posDate.Substring(4, 2) + "/" + posDate.Substring(6, 2) + "/" +
                                             posDate.Substring(0, 4) + " " + posDate.Substring(8, 2) + ":" +
                                             posDate.Substring(10, 2) + ":" +
-                                            posDate.Substring(12, 2));
+                                            posDate.Substring(12, 2), CultureInfo.InvariantCulture);
                 PersianCalendar pc = new PersianCalendar();
                 return String.Format("{0}/{1}/{2} {3}:{4}", pc.GetYear(dt),
                     pc.GetMonth(dt), pc.GetDayOfMonth(dt), pc.GetHour(dt), pc.GetMinute(dt));

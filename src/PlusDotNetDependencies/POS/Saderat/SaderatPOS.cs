@@ -80,7 +80,7 @@ namespace PlusDotNetDependencies.POS.Saderat
             }
             else
             {
-                OnPOSResponsed(POSResponse.UnSuccessd("-5", "Message MAC Error"));
+                OnPOSResponsed(POSResponse.UnSuccessd(result.ToString(), "Message MAC Error"));
             }
         }
 

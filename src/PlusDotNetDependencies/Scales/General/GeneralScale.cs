@@ -29,6 +29,11 @@ namespace PlusDotNetDependencies.Scales.General
         
         public void Start(ScaleType scaleType, string comPortName)
         {
+            try
+            {
+                _scale?.Dispose();
+            }
+            catch { }
             switch (scaleType)
             {
                 case ScaleType.Takin:

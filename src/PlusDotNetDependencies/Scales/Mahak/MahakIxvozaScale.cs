@@ -14,6 +14,7 @@ namespace PlusDotNetDependencies.Scales.Mahak
         private static string _scaleIp = string.Empty;
         private static Timer _getWeightTimer;
         private double _currentWeight = -1;
+        private readonly object _weightLock = new object();
 
         public event StatusChangedHandler StatusChanged;
         public event WeightChangedHandler WeightChanged;
@@ -142,14 +143,17 @@ namespace PlusDotNetDependencies.Scales.Mahak
 
         private void RaiseWeightChange(double weight)
         {
-            if (weight > 0)
+            if (weight != 0)
             {
                 weight = weight / 1000;
             }
-            if (_currentWeight != weight)
+            lock (_weightLock)
             {
-                _currentWeight = weight;
-                WeightChanged?.Invoke(weight, true);
+                if (_currentWeight != weight)
+                {
+                    _currentWeight = weight;
+                    WeightChanged?.Invoke(weight, true);
+                }
             }
         }
 
@@ -179,7 +183,7 @@ namespace PlusDotNetDependencies.Scales.Mahak
         {
             try
             {
-                _getWeightTimer.Dispose();
+                _getWeightTimer?.Dispose();
 
                 if (_mahakScale != null)
                 {

@@ -54,7 +54,7 @@ namespace PlusDotNetDependencies.Scales.Sadr
         private void scaleManager_WeightEvent(object sender, WeightEventArgs e)
         {
             double weight = -1;
-            double.TryParse(e.Weight, out weight);
+            if (!double.TryParse(e.Weight, out weight)) return;
             if (_currentWeight == weight) return;
             _currentWeight = weight;
 

@@ -23,6 +23,7 @@ namespace PlusDotNetDependencies.Scales.Takin
 
         public void Start(string comPortName)
         {
+            _scaleManager?.CloseListner();
             _scaleManager = new LandaroScaleManager(comPortName, true, 100, 6, 15, 0.005, 30, 0.01, System.IO.Ports.StopBits.One, System.IO.Ports.Parity.None, 115200, 8);
             _scaleManager.CurrentScale.PropertyChanged += CurrentScale_PropertyChanged;
         }
